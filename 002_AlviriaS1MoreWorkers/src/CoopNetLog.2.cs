@@ -1,0 +1,5 @@
+using UnityEngine;
+
+namespace Alviria.S1.MoreWorkers
+{
+}

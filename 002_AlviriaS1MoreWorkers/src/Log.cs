@@ -1,0 +1,25 @@
+namespace Alviria.S1.MoreWorkers
+{
+    using MelonLoader;
+
+    /// <summary>
+    /// Sends messages through the mod's MelonLoader logger.
+    /// </summary>
+    internal static class Log
+    {
+        public static void Msg(string message)
+        {
+            Melon<MoreWorkersMod>.Logger.Msg(message);
+        }
+
+        public static void Warning(string message)
+        {
+            Melon<MoreWorkersMod>.Logger.Warning(message);
+        }
+
+        public static void Error(string message)
+        {
+            Melon<MoreWorkersMod>.Logger.Error(message);
+        }
+    }
+}

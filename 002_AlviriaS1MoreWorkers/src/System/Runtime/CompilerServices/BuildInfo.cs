@@ -1,0 +1,14 @@
+namespace System.Runtime.CompilerServices{[AttributeUsage(AttributeTargets.Assembly,AllowMultiple=true)]internal sealed class IgnoresAccessChecksToAttribute:Attribute{public IgnoresAccessChecksToAttribute(string assemblyName){}}}
+namespace Alviria.S1.MoreWorkers
+{
+    /// <summary>
+    /// Name, author and version constants for the mod; Version is "1.0.9".
+    /// </summary>
+    public static class BuildInfo
+    {
+        public const string Name = "More Workers";
+        public const string Author = "Alviria";
+        public const string Version = "1.0.9";
+    }
+
+}
