@@ -39,13 +39,13 @@ namespace Alviria.S1.MoreWorkers
             Log.Warning(Prefix(subsystem) + " " + message);
         }
 
-        public static void ExceptionOnce(string key, System.Exception ex, string subsystem, string message)
+        public static void ExceptionOnce(string key, System.Exception ex, string tag, string context)
         {
             if (!Enabled) return;
             if (string.IsNullOrWhiteSpace(key)) key = "(unknown)";
             // Add returns false for a key seen before, which suppresses the repeat.
             if (!_once.Add(key)) return;
-            Log.Warning(Prefix(subsystem) + " " + message + ": " + ex.GetType().Name + ": " + ex.Message);
+            Log.Warning(Prefix(tag) + " " + context + ": " + ex.GetType().Name + ": " + ex.Message);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using UnityEngine.AI;
@@ -282,7 +283,7 @@ internal static class DebugMarkers
         var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
         var pi = prop.GetProperty("EmployeeIdlePoints", flags);
         var fi = pi == null ? prop.GetField("EmployeeIdlePoints", flags) : null;
-        Transform[] arr = (pi != null ? pi.GetValue(instance) : fi != null ? fi.GetValue(instance) : null) as Transform[];
+        Transform[] arr = ((pi != null ? pi.GetValue(instance) : fi != null ? fi.GetValue(instance) : null) as IEnumerable<Transform>)?.ToArray();
 
         if (arr != null)
         {

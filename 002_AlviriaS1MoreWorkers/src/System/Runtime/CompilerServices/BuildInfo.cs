@@ -1,3 +1,5 @@
+[assembly: MelonLoader.MelonInfo(typeof(Alviria.S1.MoreWorkers.MoreWorkersMod), Alviria.S1.MoreWorkers.BuildInfo.Name, Alviria.S1.MoreWorkers.BuildInfo.Version, Alviria.S1.MoreWorkers.BuildInfo.Author)]
+[assembly: MelonLoader.MelonGame("TVGS", "Schedule I")]
 namespace System.Runtime.CompilerServices{[AttributeUsage(AttributeTargets.Assembly,AllowMultiple=true)]internal sealed class IgnoresAccessChecksToAttribute:Attribute{public IgnoresAccessChecksToAttribute(string assemblyName){}}}
 namespace Alviria.S1.MoreWorkers
 {
