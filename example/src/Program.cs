@@ -45,6 +45,9 @@ internal static class Program
         GameWorld.SetRole(host, client);
         _mod.OnInitializeMelon();
         WatchConfigs();
+        // The game opens on its menu, runs a frame there, then loads the main scene.
+        LoadScene("Menu");
+        RunFrame(null, null);
         LoadScene("Main");
 
         string line;
@@ -106,7 +109,7 @@ internal static class Program
     {
         if (!_sceneIndex.TryGetValue(name, out int index)) _sceneIndex[name] = index = _sceneIndex.Count + 1;
         EngineHost.LoadScene(name, index);
-        GameWorld.Build();
+        if (name != "Menu") GameWorld.Build();
         _mod.OnSceneWasLoaded(index, name);
         Console.WriteLine("[MelonLoader] Scene loaded: " + name);
     }
