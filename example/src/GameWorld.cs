@@ -112,13 +112,6 @@ internal static class GameWorld
         handler.ShowSelectLocation();
     }
 
-    public static void Choose(int n)
-    {
-        var canvas = DialogueCanvas.Find();
-        if (canvas == null) { Console.WriteLine("[Dialogue] No dialogue canvas in the scene."); return; }
-        canvas.ChoiceSelected(n - 1);
-    }
-
     public static void Screen(int w, int h, float scale)
     {
         EngineHost.SetScreen(w, h);

@@ -47,7 +47,7 @@ internal static class Program
         WatchConfigs();
         // The game opens on its menu, runs a frame there, then loads the main scene.
         LoadScene("Menu");
-        RunFrame(null, null);
+        RunFrame(null);
         LoadScene("Main");
 
         string line;
@@ -61,10 +61,10 @@ internal static class Program
                 {
                     case "wait":
                         int frames = Math.Max(1, (int)Math.Round(F(a[1]) * 60f));
-                        for (int i = 0; i < frames; i++) RunFrame(null, null);
+                        for (int i = 0; i < frames; i++) RunFrame(null);
                         break;
                     case "press":
-                        RunFrame(a.Skip(1).Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray(), null);
+                        RunFrame(a.Skip(1).Select(k => (KeyCode)Enum.Parse(typeof(KeyCode), k, true)).ToArray());
                         break;
                     case "goto":
                         GameWorld.MovePlayer(F(a[1]), F(a[2]), F(a[3]), a.Length > 4 ? F(a[4]) : 0f);
@@ -74,7 +74,7 @@ internal static class Program
                         break;
                     case "choose":
                         int n = int.Parse(a[1], CultureInfo.InvariantCulture);
-                        RunFrame(new[] { (KeyCode)((int)KeyCode.Alpha1 + n - 1) }, () => GameWorld.Choose(n));
+                        RunFrame(new[] { (KeyCode)((int)KeyCode.Alpha1 + n - 1) });
                         break;
                     case "screen":
                         GameWorld.Screen(int.Parse(a[1], CultureInfo.InvariantCulture), int.Parse(a[2], CultureInfo.InvariantCulture), F(a[3]));
@@ -114,12 +114,11 @@ internal static class Program
         Console.WriteLine("[MelonLoader] Scene loaded: " + name);
     }
 
-    // One frame at 60 per second: keys held for this frame only, the game's part, then the mod's
+    // One frame at 60 per second: keys held for this frame only, the game's Start and Update, then the mod's
     // OnUpdate and OnGUI, as the loader calls them.
-    private static void RunFrame(KeyCode[] held, Action game)
+    private static void RunFrame(KeyCode[] held)
     {
         EngineHost.Frame(FrameTime, held ?? Array.Empty<KeyCode>());
-        game?.Invoke();
         ReloadChangedConfigs();
         _mod.OnUpdate();
         EngineHost.BeginGUI();

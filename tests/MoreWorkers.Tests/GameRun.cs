@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using Xunit;
 
 namespace MoreWorkers.Tests;
 
@@ -41,19 +42,27 @@ public sealed class GameRun : IDisposable
         return this;
     }
 
+    // A change the program must notice while running: the file's time moves on by a second each time.
+    public void EditCfg(string from, string to)
+    {
+        var before = File.GetLastWriteTimeUtc(CfgPath);
+        File.WriteAllText(CfgPath, File.ReadAllText(CfgPath).Replace(from, to));
+        File.SetLastWriteTimeUtc(CfgPath, before.AddSeconds(1));
+    }
+
     public GameRun Points(string json) { File.WriteAllText(PointsPath, json); return this; }
     public GameRun Anchors(string json) { File.WriteAllText(Path.Combine(ModDir, "anchors.json"), json); return this; }
     public string PointsJson => File.Exists(PointsPath) ? File.ReadAllText(PointsPath) : "";
 
     // Runs the whole script (one action a line) and returns everything the program printed.
-    public string Run(string args, params string[] script)
+    public string RunAs(string args, params string[] script)
     {
         using var s = Start(args);
         foreach (string line in script) s.Send(line);
         return s.Finish();
     }
 
-    public string Run(params string[] script) => Run("", script);
+    public string Run(params string[] script) => RunAs("", script);
 
     public Session Start(string args = "") => new Session(this, args);
 
@@ -75,9 +84,12 @@ public sealed class GameRun : IDisposable
         private readonly Process _p;
         private readonly List<string> _lines = new List<string>();
         private int _sync;
+        private readonly string _dir;
+        private string _sent = "";
 
         internal Session(GameRun run, string args)
         {
+            _dir = run.Build + "-" + run.Dir;
             string dll = Path.Combine(Repo, "example", run.Build, "bin", Configuration, "net10.0", "MoreWorkers.Example." + run.Build + ".dll");
             Assert.True(File.Exists(dll), "not built: " + dll);
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = run.Dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -95,7 +107,7 @@ public sealed class GameRun : IDisposable
 
         public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
 
-        public void Send(string line) => _p.StandardInput.WriteLine(line);
+        public void Send(string line) { _sent += line + "\n"; _p.StandardInput.WriteLine(line); }
 
         // Waits until the program has carried out every action sent so far.
         public void Sync()
@@ -111,10 +123,9 @@ public sealed class GameRun : IDisposable
             lock (_lines)
                 while (!_lines.Any(l => l.Contains(text)))
                 {
-                    var left = until - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero || (_p.HasExited && !Monitor.Wait(_lines, 200)))
+                    bool pulsed = Monitor.Wait(_lines, 500);
+                    if (DateTime.UtcNow > until || (!pulsed && _p.HasExited))
                         Assert.Fail("no line with '" + text + "' in:\n" + string.Join("\n", _lines));
-                    Monitor.Wait(_lines, left < TimeSpan.FromSeconds(1) ? left : TimeSpan.FromSeconds(1));
                 }
         }
 
@@ -127,6 +138,8 @@ public sealed class GameRun : IDisposable
                 Assert.Fail("the program did not end within " + seconds + " s:\n" + Output);
             }
             _p.WaitForExit();
+            string dump = Environment.GetEnvironmentVariable("MW_TEST_DUMP");
+            if (!string.IsNullOrEmpty(dump)) File.WriteAllText(Path.Combine(dump, Path.GetFileName(_dir) + "-" + _p.Id + ".txt"), _sent + "\n----\n" + Output);
             return Output;
         }
 
@@ -220,7 +233,8 @@ public sealed class GameRun : IDisposable
         return pages;
     }
 
-    public static int Count(string output, string text) => output.Split('\n').Count(l => l.Contains(text));
+    // Lines holding every one of the texts.
+    public static int Count(string output, params string[] texts) => output.Split('\n').Count(l => texts.All(l.Contains));
 
     public static float[] Floats(string csv) =>
         csv.Split(',').Select(s => float.Parse(s.Trim(), CultureInfo.InvariantCulture)).ToArray();

@@ -192,6 +192,14 @@ namespace ScheduleOne.UI
             return handler.CheckChoice(list[choiceIndex].ChoiceLabel, out reason);
         }
 
+        // The game's canvas answers the number keys 1 to 6.
+        void Update()
+        {
+            if (handler == null) return;
+            for (int i = 0; i < 6; i++)
+                if (Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha1 + i)) || Input.GetKeyDown((KeyCode)((int)KeyCode.Keypad1 + i))) { ChoiceSelected(i); return; }
+        }
+
         public void StopDialogue(DialogueHandler diag)
         {
             if (handler == diag) handler = null;
