@@ -63,8 +63,7 @@ namespace ScheduleOne.Management
         public EntityConfiguration Configuration;
 
         // Unused slots: the compiler numbers ReceiveStringField's closure class by the method's
-        // position among the members (19 here, as in the game's build, whose name the mod's
-        // patches look for: <>c__DisplayClass19_0).
+        // position among the members, and the mod's patches look for <>c__DisplayClass19_0.
         static int slot1, slot2, slot3, slot4, slot5, slot6, slot7, slot8, slot9, slot10, slot11, slot12, slot13, slot14, slot15, slot16, slot17, slot18;
 
         // The received field is applied by a listener of a UnityEvent. Do dereferences
