@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine: objects, components, GameObject and Transform; only the members
 // the mod (and the game stand-in / example host) call. Destroy takes effect immediately.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Reflection;
 
@@ -39,19 +38,12 @@ namespace UnityEngine
             else obj.m_Destroyed = true;
         }
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            Transform src = (original as GameObject)?.transform ?? (original as Component)?.transform;
-            return src == null ? original.CloneAsset<T>() : Engine.Clone(original, src.position, src.rotation);
-        }
-
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
             => (original is GameObject || original is Component) ? Engine.Clone(original, position, rotation) : original.CloneAsset<T>();
 
         T CloneAsset<T>() where T : Object
         {
-            var c = (Object)MemberwiseClone();
-            c.m_InstanceID = ++s_NextId;
+            var c = ShallowCopy();
             c.m_Name = m_Name + "(Clone)";
             return (T)c;
         }
@@ -83,7 +75,6 @@ namespace UnityEngine
         public Transform transform => m_GameObject?.transform;
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
     }
 
     public class Behaviour : Component
@@ -159,20 +150,6 @@ namespace UnityEngine
             return r.ToArray();
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false)
-        {
-            var r = new List<T>();
-            Collect(r, includeInactive);
-            return r.ToArray();
-        }
-
-        void Collect<T>(List<T> r, bool includeInactive)
-        {
-            if (!includeInactive && !activeInHierarchy) return;
-            r.AddRange(GetComponents<T>());
-            foreach (var ch in transform.m_Children) ch.gameObject.Collect(r, includeInactive);
-        }
-
         public static GameObject Find(string name)
         {
             foreach (var go in Engine.Live) if (go.m_Name == name && go.activeInHierarchy) return go;
@@ -204,7 +181,7 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal Transform m_Parent;
         internal readonly List<Transform> m_Children = new List<Transform>();
@@ -212,10 +189,9 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
 
-        public Transform parent { get => m_Parent; set => SetParent(value, true); }
+        public Transform parent => m_Parent;
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) => m_Children[index];
-        public IEnumerator GetEnumerator() => m_Children.ToArray().GetEnumerator();
 
         Vector3 lossyScale => m_Parent == null ? localScale : Vector3.Scale(m_Parent.lossyScale, localScale);
 
@@ -231,10 +207,7 @@ namespace UnityEngine
             set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
@@ -243,8 +216,6 @@ namespace UnityEngine
             Vector3 s = lossyScale, q = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(s.x == 0 ? 0 : q.x / s.x, s.y == 0 ? 0 : q.y / s.y, s.z == 0 ? 0 : q.z / s.z);
         }
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -282,7 +253,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public Material material { get; set; }
-        public Material sharedMaterial { get => material; set => material = value; }
     }
 
     public class Collider : Component

@@ -25,7 +25,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.time += deltaTime;
             Time.realtimeSinceStartup += deltaTime;
-            Time.frameCount++;
 
             var now = new HashSet<KeyCode>(held ?? Array.Empty<KeyCode>());
             Input.Down = new HashSet<KeyCode>(now); Input.Down.ExceptWith(s_LastHeld);

@@ -84,12 +84,9 @@ public sealed class GameRun : IDisposable
         private readonly Process _p;
         private readonly List<string> _lines = new List<string>();
         private int _sync;
-        private readonly string _dir;
-        private string _sent = "";
 
         internal Session(GameRun run, string args)
         {
-            _dir = run.Build + "-" + run.Dir;
             string dll = Path.Combine(Repo, "example", run.Build, "bin", Configuration, "net10.0", "MoreWorkers.Example." + run.Build + ".dll");
             Assert.True(File.Exists(dll), "not built: " + dll);
             var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = run.Dir, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
@@ -107,7 +104,7 @@ public sealed class GameRun : IDisposable
 
         public string Output { get { lock (_lines) return string.Join("\n", _lines); } }
 
-        public void Send(string line) { _sent += line + "\n"; _p.StandardInput.WriteLine(line); }
+        public void Send(string line) => _p.StandardInput.WriteLine(line);
 
         // Waits until the program has carried out every action sent so far.
         public void Sync()
@@ -138,8 +135,6 @@ public sealed class GameRun : IDisposable
                 Assert.Fail("the program did not end within " + seconds + " s:\n" + Output);
             }
             _p.WaitForExit();
-            string dump = Environment.GetEnvironmentVariable("MW_TEST_DUMP");
-            if (!string.IsNullOrEmpty(dump)) File.WriteAllText(Path.Combine(dump, Path.GetFileName(_dir) + "-" + _p.Id + ".txt"), _sent + "\n----\n" + Output);
             return Output;
         }
 

@@ -18,7 +18,7 @@ using Steamworks;
 namespace SteamNetworkLib.Core
 {
     // Channel routing for P2P messages. The lobby stand-in carries no P2P messages, so the rules
-    // are only checked and kept.
+    // are only checked.
     public sealed class NetworkRules
     {
         public int MinReceiveChannel { get; set; }
@@ -134,7 +134,6 @@ namespace SteamNetworkLib
 {
     public class SteamNetworkClient
     {
-        private readonly NetworkRules _rules;
         private readonly List<ISyncVar> _vars = new List<ISyncVar>();
         private bool _initialized;
         private ulong _localId;
@@ -149,7 +148,6 @@ namespace SteamNetworkLib
             if (rules == null) throw new ArgumentNullException(nameof(rules));
             if (rules.MinReceiveChannel < 0 || rules.MinReceiveChannel > rules.MaxReceiveChannel)
                 throw new ArgumentException("receive channel range is empty");
-            _rules = rules;
         }
 
         public LobbyInfo CurrentLobby => _lobby == null ? null : new LobbyInfo { LobbyId = _lobby.LobbyId, OwnerId = _lobby.OwnerId };
