@@ -898,7 +898,8 @@ namespace Alviria.S1.MoreWorkers
                 }
 
                 string propName = _selectedExistingProperty;
-                object instance = _selectedInstance ?? TryResolveInstanceByName(propName);
+                // A capture, reload or remove since the selection may have bound another property.
+                object instance = (string.Equals(_selectedName, propName, StringComparison.Ordinal) ? _selectedInstance : null) ?? TryResolveInstanceByName(propName);
                 if (instance == null)
                 {
                     Log.Msg($"Unable to resolve property instance for '{propName}'.");
@@ -1009,7 +1010,8 @@ namespace Alviria.S1.MoreWorkers
 
                 string propName = _selectedManualProperty;
 
-                object instance = _selectedInstance ?? TryResolveInstanceByName(propName);
+                // A capture, reload or remove since the selection may have bound another property.
+                object instance = (string.Equals(_selectedName, propName, StringComparison.Ordinal) ? _selectedInstance : null) ?? TryResolveInstanceByName(propName);
                 if (instance == null)
                 {
                     Log.Msg($"Unable to resolve property instance for '{propName}'.");

@@ -835,7 +835,8 @@ internal static class AuthoringTools
             }
 
             string propName = _selectedExistingProperty!;
-            var instObj = _selectedInstance ?? TryResolveInstanceByName(propName);
+            // A capture, reload or remove since the selection may have bound another property.
+            var instObj = (string.Equals(_selectedName, propName, StringComparison.Ordinal) ? _selectedInstance : null) ?? TryResolveInstanceByName(propName);
             if (instObj == null)
             {
                 Log.Msg($"Unable to resolve property instance for '{propName}'.");
@@ -944,7 +945,8 @@ internal static class AuthoringTools
             }
 
             string propName = _selectedManualProperty!;
-            var instObj = _selectedInstance ?? TryResolveInstanceByName(propName);
+            // A capture, reload or remove since the selection may have bound another property.
+            var instObj = (string.Equals(_selectedName, propName, StringComparison.Ordinal) ? _selectedInstance : null) ?? TryResolveInstanceByName(propName);
             if (instObj == null)
             {
                 Log.Msg($"Unable to resolve property instance for '{propName}'.");

@@ -171,6 +171,7 @@ internal static class DebugMarkers
                     drawnNames.Add(nm);
                     drawnFromOverride++;
                 }
+                drawn += drawnFromOverride;
             }
  
             // Fallback if no properties found
@@ -294,8 +295,8 @@ internal static class DebugMarkers
                 if (t == null) continue;
  
                 // Points whose object name contains "MW_MANUAL" are manual and get a second pass,
-                // so existing points are numbered first and manual labels continue from
-                // drawnCount.
+                // so existing points are numbered first; both kinds are labelled by their array
+                // index.
                 bool isManualChild = false;
                 try
                 {
@@ -386,7 +387,7 @@ internal static class DebugMarkers
  
                 if (MoreWorkersPreferences.ShowIndexLabelsEffective)
                 {
-                    int globalIdx = drawnCount + idx;
+                    int globalIdx = i;
                     MakeLabel(parent, manualPos + Vector3.up * 0.35f, globalIdx, idxColor);
                 }
  
@@ -646,9 +647,9 @@ internal static class DebugMarkers
     }
  
     /// <summary>
-    /// Components get a child root of their own. Other instances get a fresh object under the
-    /// global root every time it is called, so the old children cleared by the caller belong to
-    /// that new, empty object.
+    /// Components get a child root of their own. Other instances get an object named after the
+    /// property under the global root, found again on the next call so the caller clears its old
+    /// children.
     /// </summary>
     private static Transform GetOrCreateParent(object instance, string propertyName)
     {
@@ -656,7 +657,7 @@ internal static class DebugMarkers
         if (local != null) return local;
  
         GameObject global = GameObject.Find(GlobalRootName) ?? new GameObject(GlobalRootName);
-        Transform t = new GameObject(propertyName).transform;
+        Transform t = global.transform.Find(propertyName) ?? new GameObject(propertyName).transform;
         t.SetParent(global.transform, false);
         return t;
     }

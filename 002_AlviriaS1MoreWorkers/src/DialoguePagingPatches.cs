@@ -579,12 +579,10 @@ namespace Alviria.S1.MoreWorkers
                 }
                 else
                 {
-                    // Same node being re-rendered. Refresh the full list when its
-                    // size changed while preserving the current page.
+                    // Same node being re-rendered. Refresh the full list when the caller
+                    // passes a list other than our own copy, while preserving the current page.
                     _text = dialogueText;
-                    // The count is the only change detected. Same-sized lists with different
-                    // entries keep the old copy.
-                    if (_fullChoices == null || _fullChoices.Count != choices.Count)
+                    if (_fullChoices == null || !ReferenceEquals(_fullChoices, choices))
                     {
                         _fullChoices = new List<ScheduleOne.Dialogue.DialogueChoiceData>(choices);
                     }

@@ -25,6 +25,9 @@ internal static class ManualIdlePoints
         new Dictionary<string, List<IdlePointWorld>>();
     private static Dictionary<string, List<ExistingOverrideModel>> _existingOverrides =
         new Dictionary<string, List<ExistingOverrideModel>>(StringComparer.OrdinalIgnoreCase);
+    /// <summary>Points of properties in another coordinate space, kept as read so a save writes them back.</summary>
+    private static Dictionary<string, PropertyPoints> _otherSpacePoints =
+        new Dictionary<string, PropertyPoints>(StringComparer.OrdinalIgnoreCase);
     private static DateTime _lastWrite;
 
     public static void SetPath(string path)
@@ -36,6 +39,7 @@ internal static class ManualIdlePoints
     {
         _cache.Clear();
         _existingOverrides.Clear();
+        _otherSpacePoints.Clear();
         // Resetting the timestamp makes the next TryLoad reread the file even if it has not
         // changed on disk.
         _lastWrite = default;
@@ -83,6 +87,8 @@ internal static class ManualIdlePoints
                 new Dictionary<string, List<IdlePointWorld>>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, List<ExistingOverrideModel>> existingCache =
                 new Dictionary<string, List<ExistingOverrideModel>>(StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, PropertyPoints> otherSpaceCache =
+                new Dictionary<string, PropertyPoints>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, PropertyPoints> entry in doc)
             {
                 // Blank or whitespace-only property names are dropped. Keys differing only by case
@@ -94,12 +100,14 @@ internal static class ManualIdlePoints
                 }
 
                 PropertyPoints? pp = entry.Value;
-                // A missing coordsSpace counts as world space. Any other value discards that
-                // property's points but still keeps its existing overrides below.
+                // A missing coordsSpace counts as world space. Any other value leaves that
+                // property's points unused, kept only to be written back, and still keeps its
+                // existing overrides below.
                 string coords = (pp?.coordsSpace ?? "world").Trim().ToLowerInvariant();
                 if (coords != "world")
                 {
                     Log.Warning($"Ignoring '{key}' points with coordsSpace='{pp?.coordsSpace}'. Phase 2/5 supports world-space only.");
+                    otherSpaceCache[key] = pp!;
                 }
 
                 if (pp?.points != null && pp.points.Count > 0 && coords == "world")
@@ -121,7 +129,7 @@ internal static class ManualIdlePoints
                             ? Quaternion.Euler(0f, p.yaw.Value, 0f)
                             : Quaternion.identity;
 
-                        list.Add(new IdlePointWorld { Position = pos, Rotation = rot });
+                        list.Add(new IdlePointWorld { Position = pos, Rotation = rot, Note = p.note });
                     }
                     if (list.Count > 0)
                     {
@@ -136,9 +144,10 @@ internal static class ManualIdlePoints
                 }
             }
 
-            // Both caches are replaced together, and only after the whole document has parsed.
+            // The caches are replaced together, and only after the whole document has parsed.
             _cache = cache;
             _existingOverrides = existingCache;
+            _otherSpacePoints = otherSpaceCache;
             _lastWrite = info.LastWriteTimeUtc;
         }
         catch (Exception ex)
@@ -207,7 +216,7 @@ internal static class ManualIdlePoints
         {
             // A failed save returns false but keeps the edited point in memory.
             Quaternion rot = Quaternion.Euler(0f, yawDegrees, 0f);
-            list[index] = new IdlePointWorld { Position = position, Rotation = rot };
+            list[index] = new IdlePointWorld { Position = position, Rotation = rot, Note = list[index].Note };
             return SaveAll();
         }
         catch
@@ -315,8 +324,9 @@ internal static class ManualIdlePoints
     }
 
     /// <summary>
-    /// Writes the union of both caches. A property ends up as an entry with coordsSpace "world"
-    /// even when it has neither points nor overrides.
+    /// Writes the union of the caches. A property ends up as an entry with coordsSpace "world"
+    /// even when it has neither points nor overrides, unless its points were read in another
+    /// coordinate space and none were added in world space since.
     /// </summary>
     private static bool SaveAll()
     {
@@ -335,13 +345,20 @@ internal static class ManualIdlePoints
             HashSet<string> keys = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string k in _cache.Keys) { keys.Add(k); }
             foreach (string k in _existingOverrides.Keys) { keys.Add(k); }
+            foreach (string k in _otherSpacePoints.Keys) { keys.Add(k); }
 
             foreach (string key in keys)
             {
                 PropertyPoints propPoints = new PropertyPoints { coordsSpace = "world" };
+                if (_otherSpacePoints.TryGetValue(key, out PropertyPoints? other))
+                {
+                    propPoints.coordsSpace = other.coordsSpace;
+                    propPoints.points = other.points;
+                }
 
                 if (_cache.TryGetValue(key, out List<IdlePointWorld>? pts) && pts != null && pts.Count > 0)
                 {
+                    propPoints.coordsSpace = "world";
                     propPoints.points = new List<PointModel>(pts.Count);
                     foreach (IdlePointWorld p in pts)
                     {
@@ -354,6 +371,7 @@ internal static class ManualIdlePoints
                         {
                             pos = new float[] { pos.x, pos.y, pos.z },
                             yaw = yawDeg,
+                            note = ptCapture.Note,
                         });
                     }
                 }
@@ -460,5 +478,6 @@ internal static class ManualIdlePoints
     {
         public Vector3 Position;
         public Quaternion Rotation;
+        public string? Note;
     }
 }

@@ -483,12 +483,10 @@ namespace Alviria.S1.MoreWorkers
 					return;
 
 				var hash = StableHash32(json);
-				// Skips republishing an identical layout. The hash is recorded before the sync
-				// vars are written, so a later failure in this method still counts it as sent.
+				// Skips republishing an identical layout. The hash is recorded once the meta var
+				// is written, so a failure before that publishes again next time.
 				if (_lastSentHashes.TryGetValue(propertyName, out var prevHash) && prevHash == hash)
 					return;
-
-				_lastSentHashes[propertyName] = hash;
 
 				// Publish via SyncVars: parts first, then meta.
 				var sync = EnsureLayoutSyncVars(propertyName);
@@ -521,6 +519,7 @@ namespace Alviria.S1.MoreWorkers
 				if (sync.Meta is not null)
 				{
 					sync.Meta.Value = new LayoutMeta { v = LayoutVersion, seq = seq, parts = parts.Count, hash = hash, len = json.Length };
+					_lastSentHashes[propertyName] = hash;
 				}
 
 				if (MoreWorkersPreferences.EnableCoopNetLoggingEffective)

@@ -327,18 +327,18 @@ namespace Alviria.S1.MoreWorkers
         /// </summary>
         private static bool ProcessInstance(object __instance, MethodBase originalMethod)
         {
+            // Prevent double-processing this exact instance
+            int key = 0;
             try
             {
-                // Prevent double-processing this exact instance
-                int key = 0;
                 // A key of 0 means no ID could be taken. In that case duplicate suppression is
                 // skipped and the instance may be processed more than once.
                 try { key = (__instance as Component)?.GetInstanceID() ?? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(__instance); } catch { }
                 if (key != 0)
                 {
                     if (_processed.Contains(key)) return true;
-                    // The instance is marked before any work happens, so one that throws later is
-                    // not retried through the postfix.
+                    // The instance is marked before any work happens; one that throws later is
+                    // unmarked again, so the postfix or the deferred retry processes it anew.
                     _processed.Add(key);
                 }
 
@@ -536,6 +536,7 @@ namespace Alviria.S1.MoreWorkers
             catch (Exception e)
             {
                 Log.Error($"Failed to adjust workers: {e}");
+                if (key != 0) _processed.Remove(key);
                 return false;
             }
         }

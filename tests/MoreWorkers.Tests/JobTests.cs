@@ -200,6 +200,33 @@ public class JobTests
         Assert.DoesNotContain(cyl, m => System.Math.Abs(m.X - 111) < 0.01f);
     }
 
+    // A capture elsewhere binds another property; the move still goes to the selected one. The
+    // saves keep a point's note and a property in another coordinate space.
+    [Theory, InlineData("Mono"), InlineData("Il2Cpp")]
+    public void Job6_Hotkeys_MoveAfterCaptureElsewhereMovesTheSelectedPropertysPoint(string build)
+    {
+        using var g = new GameRun(build).Cfg("AuthoringMode = true").Points(@"{
+  ""Barn"": { ""points"": [ { ""pos"": [115, 0, -1], ""note"": ""by the door"" } ] },
+  ""Test Yard"": { ""coordsSpace"": ""local"", ""points"": [ { ""pos"": [1, 0, 2] } ] }
+}");
+        string o = g.Run("wait 2", "goto 108.1 0 -1.1", "press LeftShift F8", "wait 0.1", "goto -7 0 110", "press F9", "wait 0.1",
+            "goto 108 0 -8 90", "press F8", "wait 0.1", "goto 115.1 0 -1.1", "press LeftShift F8", "wait 0.1",
+            "goto 164 0 -60", "press F9", "wait 0.1", "goto 116 0 -8", "press F8", "show");
+        Assert.Contains("Selected manual idle point #0 for 'Barn'. Press F8 to move it.", o);
+        Assert.Contains("Moved manual idle point #0 for 'Barn'.", o);
+        var w = Last(o);
+        AssertAt(w["Barn"].Points[0], 108, 0, -8, 90);
+        AssertAt(w["Barn"].Points[4], 116, 0, -8);
+        AssertAt(w["Storage Unit"].Points[0], -7, 0, 107);
+        Assert.DoesNotContain(w["Hyland Manor"].Points, p => System.Math.Abs(p.X - 116) < 0.01f);
+        var doc = JsonNode.Parse(g.PointsJson);
+        var barnPoint = doc["Barn"]["points"].AsArray().Single();
+        Assert.Equal(new[] { 116f, 0f, -8f }, barnPoint["pos"].AsArray().Select(n => (float)n).ToArray());
+        Assert.Equal("by the door", (string)barnPoint["note"]);
+        Assert.Equal("local", (string)doc["Test Yard"]["coordsSpace"]);
+        Assert.Equal(new[] { 1f, 0f, 2f }, doc["Test Yard"]["points"][0]["pos"].AsArray().Select(n => (float)n).ToArray());
+    }
+
     [Theory, InlineData("Mono"), InlineData("Il2Cpp")]
     public void Job6_Hotkeys_PureClientIsRefusedWithAText(string build)
     {
@@ -278,6 +305,8 @@ public class JobTests
         var sewer = Last(o)["Sewer office"];
         Assert.Equal(4, sewer.Points.Count);
         AssertAt(sewer.Points[3], 400, 0, 402);
+        // The name-only property's markers are redrawn in place at each rebuild, not added again.
+        Assert.Single(Last(o).Markers, m => m.Owner == "Test Yard" && m.Name == "Cylinder");
     }
 
     [Theory, InlineData("Mono"), InlineData("Il2Cpp")]
