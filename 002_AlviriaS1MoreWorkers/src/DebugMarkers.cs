@@ -288,7 +288,6 @@ internal static class DebugMarkers
 
         if (arr != null)
         {
-            int nonManualIndex = 0;
             for (int i = 0; i < arr.Length; i++)
             {
                 Transform t = arr[i];
@@ -317,7 +316,7 @@ internal static class DebugMarkers
                     continue;
  
                 // The selection is matched on the raw array index i, which counts manual and null
-                // entries too, while the label shown is also i rather than nonManualIndex.
+                // entries too, and the label shown is also i.
                 bool isSelectedExisting = AuthoringTools.SelectedExistingIndex == i && !string.IsNullOrWhiteSpace(AuthoringTools.SelectedExistingPropertyName) && string.Equals(AuthoringTools.SelectedExistingPropertyName, name, StringComparison.Ordinal);
  
                 if (_matExisting != null)
@@ -334,10 +333,7 @@ internal static class DebugMarkers
                     firstPosForRegister = t.position;
                     firstSet = true;
                 }
- 
-                nonManualIndex++;
             }
-            drawnCount = nonManualIndex;
         }
  
         int idx = 0;
@@ -387,8 +383,7 @@ internal static class DebugMarkers
  
                 if (MoreWorkersPreferences.ShowIndexLabelsEffective)
                 {
-                    int globalIdx = i;
-                    MakeLabel(parent, manualPos + Vector3.up * 0.35f, globalIdx, idxColor);
+                    MakeLabel(parent, manualPos + Vector3.up * 0.35f, i, idxColor);
                 }
  
                 if (!firstSet)
@@ -396,8 +391,6 @@ internal static class DebugMarkers
                     firstPosForRegister = manualPos;
                     firstSet = true;
                 }
- 
-                idx++;
             }
         }
         else if (idlePointsDef != null)

@@ -582,7 +582,7 @@ namespace Alviria.S1.MoreWorkers
                     // Same node being re-rendered. Refresh the full list when the caller
                     // passes a list other than our own copy, while preserving the current page.
                     _text = dialogueText;
-                    if (_fullChoices == null || !ReferenceEquals(_fullChoices, choices))
+                    if (!ReferenceEquals(_fullChoices, choices))
                     {
                         _fullChoices = new List<ScheduleOne.Dialogue.DialogueChoiceData>(choices);
                     }
