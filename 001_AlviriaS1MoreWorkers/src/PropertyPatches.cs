@@ -306,9 +306,9 @@ namespace Alviria.S1.MoreWorkers
         /// </summary>
         private static bool ProcessInstance(object __instance, MethodBase originalMethod)
         {
+            int id = 0;
             try
             {
-                int id = 0;
                 try
                 {
                     // A Unity instance ID is used when there is one; otherwise an identity hash.
@@ -510,6 +510,7 @@ namespace Alviria.S1.MoreWorkers
             catch (Exception ex)
             {
                 Log.Error($"Failed to adjust workers: {ex}");
+                if (id != 0) _processed.Remove(id);
                 return false;
             }
         }
