@@ -362,16 +362,15 @@ internal static class ManualIdlePoints
                     propPoints.points = new List<PointModel>(pts.Count);
                     foreach (IdlePointWorld p in pts)
                     {
-                        IdlePointWorld ptCapture = p;
-                        Vector3 pos = ptCapture.Position;
+                        Vector3 pos = p.Position;
                         // Yaw is taken back from the quaternion as 0 to 360 degrees, so a value
                         // written as -90 reads back as 270.
-                        float yawDeg = ptCapture.Rotation.eulerAngles.y;
+                        float yawDeg = p.Rotation.eulerAngles.y;
                         propPoints.points.Add(new PointModel
                         {
                             pos = new float[] { pos.x, pos.y, pos.z },
                             yaw = yawDeg,
-                            note = ptCapture.Note,
+                            note = p.Note,
                         });
                     }
                 }

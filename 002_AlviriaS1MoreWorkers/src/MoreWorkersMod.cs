@@ -27,8 +27,8 @@ namespace Alviria.S1.MoreWorkers
             _configReplicatorPatched = ConfigurationReplicatorPatches.TryPatch(harmony);
             _unityEventInvokePatched = UnityEventInvokePatches.TryPatch(harmony);
             _harmony = harmony;
-            // Each patch result is kept so that OnSceneWasLoaded retries only the patches that
-            // failed here.
+            // The property, ConfigurationReplicator and UnityEvent patch results are kept so that
+            // OnSceneWasLoaded retries only those of them that failed here.
             Log.Msg("More Workers v1.0.9 Initialized.");
         }
 

@@ -84,7 +84,7 @@ namespace Alviria.S1.MoreWorkers
             string categoryDisplayName = "More Workers Preferences";
             Category = MelonPreferences.CreateCategory(categoryName, categoryDisplayName);
 
-            // Try to redirect preferences file to User Data/More Workers/More Workers.cfg
+            // Try to redirect preferences file to UserData/More Workers/More Workers.cfg
             try
             {
                 // Creating the folder first lets SetFilePath point at it; on failure the category
@@ -103,8 +103,8 @@ namespace Alviria.S1.MoreWorkers
                 "Hide the RV from worker/fixer location dialogues. Turn off only if another mod enables the RV as a proper property.",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             // Authoring
             AuthoringMode = Category.CreateEntry(
@@ -114,8 +114,8 @@ namespace Alviria.S1.MoreWorkers
                 "Enable authoring features (markers and snapping). When off, no extra scene work is done.",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             // Diagnostics
             EnableCoopNetLogging = Category.CreateEntry(
@@ -125,8 +125,8 @@ namespace Alviria.S1.MoreWorkers
                 "Enable additional co-op/network troubleshooting logs (authority state, layout sync request/receive). Turn on only when reporting a co-op sync issue.",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             // Entries are created after SetFilePath, so they bind to More Workers.cfg when the
             // redirect succeeded.
@@ -137,8 +137,8 @@ namespace Alviria.S1.MoreWorkers
                 "Move key for idle point overrides (Shift+key selects the nearest idle point on the current property; key moves the selected point).",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             CaptureKey = Category.CreateEntry(
                 "CaptureKey",
@@ -147,8 +147,8 @@ namespace Alviria.S1.MoreWorkers
                 "Capture current position/yaw to JSON (Authoring Mode only)",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             ReloadKey = Category.CreateEntry(
                 "ReloadKey",
@@ -157,8 +157,8 @@ namespace Alviria.S1.MoreWorkers
                 "Reload points.json and rebuild markers (Authoring Mode only)",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             RemoveKey = Category.CreateEntry(
                 "RemoveKey",
@@ -167,8 +167,8 @@ namespace Alviria.S1.MoreWorkers
                 "Remove last manual point from JSON for the selected property (Authoring Mode only)",
                 false,
                 false,
-                (MelonLoader.Preferences.ValueValidator)null,
-                (string)null);
+                null,
+                null);
 
             // Immediate-apply behavior: changes take effect right away without
             // requiring an additional reload trigger.

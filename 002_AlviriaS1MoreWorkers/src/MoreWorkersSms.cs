@@ -81,13 +81,13 @@ namespace Alviria.S1.MoreWorkers
 
                 // The last argument is a random int over almost the full int range, drawn per
                 // message.
-                Message obj = new Message(
+                Message sms = new Message(
                     message,
                     Message.ESenderType.Other,
                     true,
                     UnityEngine.Random.Range(int.MinValue, int.MaxValue));
 
-                conversation.SendMessage(obj, true, true);
+                conversation.SendMessage(sms, true, true);
             }
             catch { }
         }

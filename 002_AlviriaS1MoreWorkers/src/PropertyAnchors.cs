@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 namespace Alviria.S1.MoreWorkers
 {
     // Fallback anchors for property location lookup. Authoring lives in
-    // User Data/More Workers/anchors.json — entries with the same property
+    // UserData/More Workers/anchors.json — entries with the same property
     // name override the built-in Defaults below.
     internal static class PropertyAnchors
     {

@@ -112,8 +112,8 @@ namespace Alviria.S1.MoreWorkers
             float bestDist = float.MaxValue;
             float bestDot = -1.0f;
 
-            Entry best2 = null;
-            float bestDist2 = float.MaxValue;
+            Entry fallback = null;
+            float fallbackDist = float.MaxValue;
 
             for (int i = 0; i < _entries.Count; i++)
             {
@@ -132,10 +132,10 @@ namespace Alviria.S1.MoreWorkers
 
                 float dot = Vector3.Dot(dir, fwd);
 
-                if (dist < bestDist2)
+                if (dist < fallbackDist)
                 {
-                    best2 = entry;
-                    bestDist2 = dist;
+                    fallback = entry;
+                    fallbackDist = dist;
                 }
 
                 // Default 0.35 keeps anchors within about 69.5 degrees of the horizontal facing.
@@ -152,7 +152,7 @@ namespace Alviria.S1.MoreWorkers
                 }
             }
 
-            return best ?? best2;
+            return best ?? fallback;
         }
 
         internal static Entry GetByName(string name)
