@@ -36,8 +36,7 @@ namespace Alviria.S1.MoreWorkers
                 return "0";
             }
 
-            ulong tail = steamId % 10000UL;
-            return "****" + tail.ToString("D4");
+            return "****" + (steamId % 10000UL).ToString("D4");
         }
 
         public static void Msg(string subsystem, string message)

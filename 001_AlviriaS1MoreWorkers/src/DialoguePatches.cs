@@ -16,8 +16,7 @@ internal static class DialoguePatches
         if (_patched) return;
         try
         {
-            var fixerType = typeof(DialogueController_Fixer);
-            MethodInfo target = fixerType.GetMethod(
+            MethodInfo target = typeof(DialogueController_Fixer).GetMethod(
                 "ModifyChoiceList",
                 BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
             if (target == null) return;

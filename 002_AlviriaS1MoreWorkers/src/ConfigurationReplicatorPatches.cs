@@ -149,10 +149,10 @@ namespace Alviria.S1.MoreWorkers
                     if (mi == null) continue;
                     // Compiler-generated local function names carry a numeric suffix after the
                     // bar, so a substring match is used instead of an exact name.
-                    string n = mi.Name ?? string.Empty;
+                    string name = mi.Name ?? string.Empty;
 
                     // Target only the local function "Do" of ReceiveStringField.
-                    if (n.IndexOf("<ReceiveStringField>g__Do|", StringComparison.Ordinal) < 0) continue;
+                    if (name.IndexOf("<ReceiveStringField>g__Do|", StringComparison.Ordinal) < 0) continue;
 
                     harmony.Patch(mi, finalizer: finalizer);
                     patched++;

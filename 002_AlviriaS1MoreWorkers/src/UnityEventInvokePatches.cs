@@ -273,8 +273,8 @@ namespace Alviria.S1.MoreWorkers
                 {
                     // The comparison uses Unity's overloaded equality, so a destroyed object reads
                     // as "(null)" instead of its name.
-                    string nm = uo != null ? uo.name : "(null)";
-                    return (uo?.GetType().Name ?? "UnityObject") + "('" + nm + "')";
+                    string name = uo != null ? uo.name : "(null)";
+                    return (uo?.GetType().Name ?? "UnityObject") + "('" + name + "')";
                 }
                 catch
                 {
