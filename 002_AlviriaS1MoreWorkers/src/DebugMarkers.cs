@@ -116,16 +116,16 @@ internal static class DebugMarkers
     {
         try
         {
-            var AuthoringMode = MoreWorkersPreferences.AuthoringMode;
-            if (AuthoringMode == null || !AuthoringMode.Value) { ClearAll(); return 0; }
+            var authoringMode = MoreWorkersPreferences.AuthoringMode;
+            if (authoringMode == null || !authoringMode.Value) { ClearAll(); return 0; }
             if (!MoreWorkersPreferences.VisualizeIdlePointsEffective) { ClearAll(); return 0; }
  
             int drawn = 0;
  
             PropertyIndex.Entry[] registered = PropertyIndex.Snapshot();
             HashSet<string> drawnNames = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            int drawnFromRegistry = 0;
-            int drawnFromScene = 0;
+            int drawnFromPropertyList = 0;
+            int drawnFromRegistered = 0;
             int drawnFromOverride = 0;
  
             Type propType = ResolvePropertyType();
@@ -137,9 +137,9 @@ internal static class DebugMarkers
                     DrawForInstance(prop, propType);
                     string nm = SafeGet<string>(prop, propType, "PropertyName");
                     if (!string.IsNullOrWhiteSpace(nm)) drawnNames.Add(nm);
-                    drawnFromRegistry++;
+                    drawnFromPropertyList++;
                 }
-                drawn += drawnFromRegistry;
+                drawn += drawnFromPropertyList;
             }
  
             if (registered != null && registered.Length > 0)
@@ -154,9 +154,9 @@ internal static class DebugMarkers
                     if (!string.IsNullOrWhiteSpace(nm) && drawnNames.Contains(nm)) continue;
                     DrawForInstance(prop);
                     if (!string.IsNullOrWhiteSpace(nm)) drawnNames.Add(nm);
-                    drawnFromScene++;
+                    drawnFromRegistered++;
                 }
-                drawn += drawnFromScene;
+                drawn += drawnFromRegistered;
                 for (int i = 0; i < registered.Length; i++)
                 {
                     PropertyIndex.Entry e = registered[i];
@@ -175,10 +175,9 @@ internal static class DebugMarkers
             }
  
             // Fallback if no properties found
-            if (drawnFromRegistry + drawnFromScene == 0)
+            if (drawnFromPropertyList + drawnFromRegistered == 0)
             {
-                int sceneDrawn = ProbeSceneAndDraw(drawnNames);
-                drawn += sceneDrawn;
+                drawn += ProbeSceneAndDraw(drawnNames);
                 if (drawn > 0) return drawn;
             }
  
@@ -249,8 +248,8 @@ internal static class DebugMarkers
 
     private static bool DrawForInstanceCore(object instance, Type type, string name)
     {
-        var AuthoringMode = MoreWorkersPreferences.AuthoringMode;
-        if (AuthoringMode == null || !AuthoringMode.Value) return false;
+        var authoringMode = MoreWorkersPreferences.AuthoringMode;
+        if (authoringMode == null || !authoringMode.Value) return false;
         if (!MoreWorkersPreferences.VisualizeIdlePointsEffective) return false;
  
         EnsureMaterials();
@@ -275,15 +274,12 @@ internal static class DebugMarkers
             }
         }
 
-        int drawnCount = 0;
- 
         Vector3 firstPosForRegister = default;
         bool firstSet = false;
  
-        var prop = type;
         var flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-        var pi = prop.GetProperty("EmployeeIdlePoints", flags);
-        var fi = pi == null ? prop.GetField("EmployeeIdlePoints", flags) : null;
+        var pi = type.GetProperty("EmployeeIdlePoints", flags);
+        var fi = pi == null ? type.GetField("EmployeeIdlePoints", flags) : null;
         Transform[] arr = ((pi != null ? pi.GetValue(instance) : fi != null ? fi.GetValue(instance) : null) as IEnumerable<Transform>)?.ToArray();
 
         if (arr != null)
@@ -410,9 +406,8 @@ internal static class DebugMarkers
                     MakeMarker(parent, wp + Vector3.up * 0.05f, Quaternion.Euler(0f, d.Rotation.eulerAngles.y, 0f), mat);
                 if (MoreWorkersPreferences.ShowIndexLabelsEffective)
                 {
-                    int globalIdx = drawnCount + idx;
                     Color idxColor = onNav ? ManualOkColor : ManualBadColor;
-                    MakeLabel(parent, wp + Vector3.up * 0.35f, globalIdx, idxColor);
+                    MakeLabel(parent, wp + Vector3.up * 0.35f, idx, idxColor);
                 }
  
                 if (!firstSet)
@@ -549,8 +544,8 @@ internal static class DebugMarkers
     /// </summary>
     private static void DrawForNameOnly(string propertyName, Vector3[] existingPoints)
     {
-        var AuthoringMode = MoreWorkersPreferences.AuthoringMode;
-        if (AuthoringMode == null || !AuthoringMode.Value) return;
+        var authoringMode = MoreWorkersPreferences.AuthoringMode;
+        if (authoringMode == null || !authoringMode.Value) return;
         if (!MoreWorkersPreferences.VisualizeIdlePointsEffective) return;
  
         EnsureMaterials();
@@ -558,7 +553,6 @@ internal static class DebugMarkers
  
         for (int i = parent.childCount - 1; i >= 0; i--) UnityEngine.Object.Destroy(parent.GetChild(i).gameObject);
  
-        int drawnCount = 0;
         List<ManualIdlePoints.IdlePointWorld> def = ManualIdlePoints.GetForProperty(propertyName);
         int idx = 0;
         if (def != null)
@@ -576,9 +570,8 @@ internal static class DebugMarkers
                     MakeMarker(parent, wp + Vector3.up * 0.05f, Quaternion.Euler(0f, d.Rotation.eulerAngles.y, 0f), mat);
                 if (MoreWorkersPreferences.ShowIndexLabelsEffective)
                 {
-                    int globalIdx = drawnCount + idx;
                     Color idxColor = onNav ? ManualOkColor : ManualBadColor;
-                    MakeLabel(parent, wp + Vector3.up * 0.35f, globalIdx, idxColor);
+                    MakeLabel(parent, wp + Vector3.up * 0.35f, idx, idxColor);
                 }
                 idx++;
             }

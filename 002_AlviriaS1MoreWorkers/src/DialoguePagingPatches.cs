@@ -40,7 +40,7 @@ namespace Alviria.S1.MoreWorkers
 
         private static int _choicesPerPage = DefaultChoicesPerPage;
         
-        // Cache current scale factor to detect changes
+        // Last factor passed to CanvasScaler.SetScaleFactor; read by GetChoicesPerPage.
         private static float _currentScaleFactor = 1.0f;
 
         private static ScheduleOne.UI.DialogueCanvas _canvas;
@@ -226,12 +226,12 @@ namespace Alviria.S1.MoreWorkers
 
             try
             {
-                var t = typeof(ScheduleOne.UI.DialogueCanvas);
-                var displayDialogueNode = t.GetMethod("DisplayDialogueNode", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                var choiceSelected = t.GetMethod("ChoiceSelected", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var canvasType = typeof(ScheduleOne.UI.DialogueCanvas);
+                var displayDialogueNode = canvasType.GetMethod("DisplayDialogueNode", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var choiceSelected = canvasType.GetMethod("ChoiceSelected", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 var handlerChoiceSelected = typeof(ScheduleOne.Dialogue.DialogueHandler).GetMethod("ChoiceSelected", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new[] { typeof(int) }, null);
                 var endDialogue = typeof(ScheduleOne.Dialogue.DialogueHandler).GetMethod("EndDialogue", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                var isChoiceValid = t.GetMethod("IsChoiceValid", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                var isChoiceValid = canvasType.GetMethod("IsChoiceValid", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                 var setScaleFactor = typeof(ScheduleOne.UI.CanvasScaler).GetMethod("SetScaleFactor", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
 
                 // Patches all or none, so paging never runs with only some of its hooks in place.
@@ -241,21 +241,21 @@ namespace Alviria.S1.MoreWorkers
                     return;
                 }
 
-                var pre = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("DisplayDialogueNodePrefix", BindingFlags.Static | BindingFlags.NonPublic));
-                var post = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("DisplayDialogueNodePostfix", BindingFlags.Static | BindingFlags.NonPublic));
-                harmony.Patch(displayDialogueNode, prefix: pre, postfix: post);
+                var displayPrefix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("DisplayDialogueNodePrefix", BindingFlags.Static | BindingFlags.NonPublic));
+                var displayPostfix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("DisplayDialogueNodePostfix", BindingFlags.Static | BindingFlags.NonPublic));
+                harmony.Patch(displayDialogueNode, prefix: displayPrefix, postfix: displayPostfix);
 
-                var pre2 = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("ChoiceSelectedPrefix", BindingFlags.Static | BindingFlags.NonPublic));
-                harmony.Patch(choiceSelected, prefix: pre2);
+                var choiceSelectedPrefix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("ChoiceSelectedPrefix", BindingFlags.Static | BindingFlags.NonPublic));
+                harmony.Patch(choiceSelected, prefix: choiceSelectedPrefix);
 
-                var pre3 = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("HandlerChoiceSelectedPrefix", BindingFlags.Static | BindingFlags.NonPublic));
-                harmony.Patch(handlerChoiceSelected, prefix: pre3);
+                var handlerChoiceSelectedPrefix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("HandlerChoiceSelectedPrefix", BindingFlags.Static | BindingFlags.NonPublic));
+                harmony.Patch(handlerChoiceSelected, prefix: handlerChoiceSelectedPrefix);
 
-                var post2 = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("EndDialoguePostfix", BindingFlags.Static | BindingFlags.NonPublic));
-                harmony.Patch(endDialogue, postfix: post2);
+                var endDialoguePostfix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("EndDialoguePostfix", BindingFlags.Static | BindingFlags.NonPublic));
+                harmony.Patch(endDialogue, postfix: endDialoguePostfix);
 
-                var pre4 = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("IsChoiceValidPrefix", BindingFlags.Static | BindingFlags.NonPublic));
-                harmony.Patch(isChoiceValid, prefix: pre4);
+                var isChoiceValidPrefix = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("IsChoiceValidPrefix", BindingFlags.Static | BindingFlags.NonPublic));
+                harmony.Patch(isChoiceValid, prefix: isChoiceValidPrefix);
 
                 // Patch SetScaleFactor (static method on CanvasScaler)
                 var scalePost = new HarmonyMethod(typeof(DialoguePagingPatches).GetMethod("CanvasScaleFactorChangedPostfix", BindingFlags.Static | BindingFlags.NonPublic));
@@ -564,11 +564,11 @@ namespace Alviria.S1.MoreWorkers
 
                 // true means this is a new handler or node. In that case page 0 and a fresh copy
                 // of the choices are used.
-                bool isPaging = _handler != diag || _node != node;
+                bool isNewNode = _handler != diag || _node != node;
 
                 _canvas = __instance;
 
-                if (isPaging)
+                if (isNewNode)
                 {
                     _handler = diag;
                     _node = node;
