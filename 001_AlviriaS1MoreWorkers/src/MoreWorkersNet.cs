@@ -42,7 +42,7 @@ namespace Alviria.S1.MoreWorkers
 
         // Retry cadence if Steam cannot initialize yet.
         private const float SteamInitRetrySeconds = 2.0f;
-        private const float DelayedNavmeshRedrawSeconds = 2.0f;
+        private const float DelayedMarkerRedrawSeconds = 2.0f;
 
         /// <summary>
         /// The key prefix here and the name suffixes must match on host and client, or the sync
@@ -110,7 +110,7 @@ namespace Alviria.S1.MoreWorkers
                     hash ^= s[i];
                     hash *= prime;
                 }
-                return unchecked((int)hash);
+                return (int)hash;
             }
         }
 
@@ -240,8 +240,7 @@ namespace Alviria.S1.MoreWorkers
 
             try
             {
-                var pType = instance.GetType();
-                PublishLayoutForInstance(instance, pType, propertyName);
+                PublishLayoutForInstance(instance, instance.GetType(), propertyName);
             }
             catch (Exception ex)
             {
@@ -959,8 +958,8 @@ namespace Alviria.S1.MoreWorkers
                 {
                     // This only re-arms the timer. If a rebuild comes in for the same property
                     // before the timer fires, the redraw is pushed back to
-                    // DelayedNavmeshRedrawSeconds from now.
-                    _delayedMarkerRedrawDue[propertyName] = Time.time + DelayedNavmeshRedrawSeconds;
+                    // DelayedMarkerRedrawSeconds from now.
+                    _delayedMarkerRedrawDue[propertyName] = Time.time + DelayedMarkerRedrawSeconds;
                 }
                 catch { }
             }
@@ -1372,13 +1371,13 @@ namespace Alviria.S1.MoreWorkers
                     var flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
                     // A component qualifies by duck typing: it needs both a PropertyName member
                     // and an EmployeeIdlePoints member.
-                    bool looks = t.GetProperty("PropertyName", flags) != null ||
+                    bool hasPropertyName = t.GetProperty("PropertyName", flags) != null ||
                                  t.GetField("PropertyName", flags) != null;
-                    if (!looks) continue;
+                    if (!hasPropertyName) continue;
 
-                    bool looksLayout = t.GetProperty("EmployeeIdlePoints", flags) != null ||
+                    bool hasIdle = t.GetProperty("EmployeeIdlePoints", flags) != null ||
                                        t.GetField("EmployeeIdlePoints", flags) != null;
-                    if (!looksLayout) continue;
+                    if (!hasIdle) continue;
 
                     yield return c;
                 }

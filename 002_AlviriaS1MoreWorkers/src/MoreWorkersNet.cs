@@ -16,7 +16,7 @@ namespace Alviria.S1.MoreWorkers
 
 		private const int LayoutVersion = 2;
 		private const float SteamInitRetrySeconds = 2f;
-		private const float DelayedNavmeshRedrawSeconds = 2f;
+		private const float DelayedMarkerRedrawSeconds = 2f;
 
 		private static SteamNetworkLib.SteamNetworkClient? _steam;
 		private static bool _steamInitialized;
@@ -85,7 +85,7 @@ namespace Alviria.S1.MoreWorkers
 		// Key is sanitized to stay within Steam key length rules.
 		private static readonly Dictionary<string, LayoutSyncVars> _layoutVars = new Dictionary<string, LayoutSyncVars>(StringComparer.OrdinalIgnoreCase);
 
-		// Initial append path: re-publish layouts once per lobby join (if property instances are loaded).
+		// Re-publish layouts once per lobby join (if property instances are loaded).
 		private static ulong _lastLobbyId;
 		private static bool _publishedInitialLayoutsForLobby;
 
@@ -182,8 +182,7 @@ namespace Alviria.S1.MoreWorkers
 			// Publish a fresh copy for every loaded property.
 			try
 			{
-				var instances = EnumerateLivePropertyLikeComponents();
-				foreach (var c in instances)
+				foreach (var c in EnumerateLivePropertyLikeComponents())
 				{
 					if (c == null) continue;
 					var t = c.GetType();
@@ -295,8 +294,8 @@ namespace Alviria.S1.MoreWorkers
 				}
 
 				var cur = _steam.CurrentLobby;
-				ulong lobbyId = (ulong)((cur?.LobbyId.m_SteamID) ?? 0);
-				ulong owner = (ulong)((cur?.OwnerId.m_SteamID) ?? 0);
+				ulong lobbyId = cur?.LobbyId.m_SteamID ?? 0;
+				ulong owner = cur?.OwnerId.m_SteamID ?? 0;
 				string state = $"inLobby={_steam.IsInLobby} isHost={_steam.IsHost} lobby={CoopNetLog.MaskSteamId(lobbyId)} owner={CoopNetLog.MaskSteamId(owner)}";
 
 				if (!string.Equals(state, _lastSteamLobbyState, StringComparison.Ordinal))
@@ -325,7 +324,7 @@ namespace Alviria.S1.MoreWorkers
 			try
 			{
 				var cur = _steam.CurrentLobby;
-				ulong lobbyId = (ulong)((cur?.LobbyId.m_SteamID) ?? 0);
+				ulong lobbyId = cur?.LobbyId.m_SteamID ?? 0;
 				// A new lobby id drops the per-property vars and sent hashes. Without this, the
 				// first publish in the new lobby could be skipped as "unchanged".
 				if (lobbyId != _lastLobbyId)
@@ -423,7 +422,7 @@ namespace Alviria.S1.MoreWorkers
 				if (string.IsNullOrWhiteSpace(propertyName))
 					return;
 
-				// Global legend helper is not tied to a specific property instance.
+				// If an older version created name-only global markers, remove that one specific stale root.
 				TryClearGlobalNameOnlyMarkers(propertyName);
 
 				// Prefer a real instance so we can reliably draw parent-anchored markers via DebugMarkers.DrawForInstance.
@@ -834,7 +833,7 @@ namespace Alviria.S1.MoreWorkers
 				TryRefreshClientMarkersForProperty(propertyName);
 
 				// Schedule one extra refresh shortly after.
-				try { _delayedMarkerRedrawDue[propertyName] = Time.time + DelayedNavmeshRedrawSeconds; } catch { }
+				try { _delayedMarkerRedrawDue[propertyName] = Time.time + DelayedMarkerRedrawSeconds; } catch { }
 			}
 			catch (Exception ex)
 			{
@@ -848,14 +847,14 @@ namespace Alviria.S1.MoreWorkers
 			// Example: "Motel Room #2" -> "LayoutV2_Motel_Room_2". Spaces, '_' and '-' become '_',
 			// other symbols are dropped, and the name is cut at 64 kept chars. Two names that
 			// clean up the same way share lobby keys.
-			string p = (propertyName ?? string.Empty).Trim();
-			if (p.Length == 0) p = "Unknown";
+			string trimmed = (propertyName ?? string.Empty).Trim();
+			if (trimmed.Length == 0) trimmed = "Unknown";
 
-			var chars = new char[Math.Min(64, p.Length)];
+			var chars = new char[Math.Min(64, trimmed.Length)];
 			int n = 0;
-			for (int i = 0; i < p.Length && n < chars.Length; i++)
+			for (int i = 0; i < trimmed.Length && n < chars.Length; i++)
 			{
-				char ch = p[i];
+				char ch = trimmed[i];
 				if ((ch >= 'a' && ch <= 'z') || (ch >= 'A' && ch <= 'Z') || (ch >= '0' && ch <= '9'))
 				{
 					chars[n++] = ch;
@@ -997,8 +996,7 @@ namespace Alviria.S1.MoreWorkers
 				try { SetMemberValue(instance, type, "EmployeeCapacity", dto.cap); } catch { }
 
 				// 2) Resize the idle array once.
-				var currentObj = GetIdleArray(instance, type, out int currentLen);
-				var current = currentObj as Transform[] ?? Array.Empty<Transform>();
+				var current = GetIdleArray(instance, type, out int currentLen) as Transform[] ?? Array.Empty<Transform>();
 				if (currentLen < 0) currentLen = 0;
 
 				if (currentLen < desired)
@@ -1037,15 +1035,15 @@ namespace Alviria.S1.MoreWorkers
 				// 3) Apply transform pose + tags.
 				for (int i = 0; i < desired; i++)
 				{
-					var dtoi = dto.idle[i];
+					var point = dto.idle[i];
 					// Entries without a full x,y,z are skipped, and their transforms keep the pose
 					// they had.
-					if (dtoi?.pos is null || dtoi.pos.Length < 3) continue;
+					if (point?.pos is null || point.pos.Length < 3) continue;
 
 					var t = GetIdleAt(current, i);
 					if (t == null)
 					{
-						t = CreateIdleTransform(comp.transform, i, dtoi.m == true);
+						t = CreateIdleTransform(comp.transform, i, point.m == true);
 						current = SetIdleAt(current, i, t);
 					}
 					else
@@ -1054,15 +1052,15 @@ namespace Alviria.S1.MoreWorkers
 						try
 						{
 							var go = t.gameObject;
-							string nm = go != null ? go.name : string.Empty;
-							if (!string.IsNullOrWhiteSpace(nm))
+							string name = go != null ? go.name : string.Empty;
+							if (!string.IsNullOrWhiteSpace(name))
 							{
 								// Only mod-created points get renamed. Vanilla transforms keep
 								// their own name.
-								if (nm.Contains("MW_NET") || nm.Contains("MW_MANUAL"))
+								if (name.Contains("MW_NET") || name.Contains("MW_MANUAL"))
 								{
-									bool wantManual = dtoi.m == true;
-									bool isManual = nm.Contains("MW_MANUAL");
+									bool wantManual = point.m == true;
+									bool isManual = name.Contains("MW_MANUAL");
 									if (wantManual != isManual && go != null)
 									{
 										go.name = wantManual
@@ -1075,9 +1073,9 @@ namespace Alviria.S1.MoreWorkers
 						catch { }
 					}
 
-					t.position = new Vector3(dtoi.pos[0], dtoi.pos[1], dtoi.pos[2]);
-					if (dtoi.yaw.HasValue)
-						t.rotation = Quaternion.Euler(0f, dtoi.yaw.Value, 0f);
+					t.position = new Vector3(point.pos[0], point.pos[1], point.pos[2]);
+					if (point.yaw.HasValue)
+						t.rotation = Quaternion.Euler(0f, point.yaw.Value, 0f);
 				}
 
 				// The array is written back once at the end. Reflection looks up a property first,
@@ -1208,9 +1206,9 @@ namespace Alviria.S1.MoreWorkers
 					var c = comps[k];
 					if (c == null) continue;
 					var t = c.GetType();
-					var has = t.GetProperty("PropertyName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null ||
+					var hasPropertyName = t.GetProperty("PropertyName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null ||
 					          t.GetField("PropertyName", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;
-					if (!has) continue;
+					if (!hasPropertyName) continue;
 					var hasIdle = t.GetProperty("EmployeeIdlePoints", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null ||
 					              t.GetField("EmployeeIdlePoints", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) != null;
 					if (!hasIdle) continue;
