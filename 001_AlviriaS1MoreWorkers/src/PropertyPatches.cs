@@ -105,7 +105,7 @@ namespace Alviria.S1.MoreWorkers
                 var target = ResolveAwakeMethod();
                 if (target == null)
                 {
-                    Log.Warning($"Target type/method not yet loaded. Will retry later.");
+                    Log.Warning("Target type/method not yet loaded. Will retry later.");
                     return false;
                 }
 
@@ -138,26 +138,26 @@ namespace Alviria.S1.MoreWorkers
                     }
 
                     // Also patch Start() where overridden (Sweatshop/RV/MotelRoom)
-                    var t1 = FindTypeByNames("Il2CppScheduleOne.Property.Sweatshop", "ScheduleOne.Property.Sweatshop");
-                    if (t1 != null)
+                    var sweatshopType = FindTypeByNames("Il2CppScheduleOne.Property.Sweatshop", "ScheduleOne.Property.Sweatshop");
+                    if (sweatshopType != null)
                     {
-                        var mi = t1.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                        if (mi != null)
+                        var startMethod = sweatshopType.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                        if (startMethod != null)
                         {
-                            harmony.Patch(mi, postfix: post);
+                            harmony.Patch(startMethod, postfix: post);
                         }
                     }
-                    var t2 = FindTypeByNames("Il2CppScheduleOne.Property.RV", "ScheduleOne.Property.RV");
-                    if (t2 != null)
+                    var rvType = FindTypeByNames("Il2CppScheduleOne.Property.RV", "ScheduleOne.Property.RV");
+                    if (rvType != null)
                     {
-                        var mi = t2.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                        if (mi != null) harmony.Patch(mi, postfix: post);
+                        var startMethod = rvType.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                        if (startMethod != null) harmony.Patch(startMethod, postfix: post);
                     }
-                    var t3 = FindTypeByNames("Il2CppScheduleOne.Property.MotelRoom", "ScheduleOne.Property.MotelRoom");
-                    if (t3 != null)
+                    var motelRoomType = FindTypeByNames("Il2CppScheduleOne.Property.MotelRoom", "ScheduleOne.Property.MotelRoom");
+                    if (motelRoomType != null)
                     {
-                        var mi = t3.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
-                        if (mi != null) harmony.Patch(mi, postfix: post);
+                        var startMethod = motelRoomType.GetMethod("Start", BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic);
+                        if (startMethod != null) harmony.Patch(startMethod, postfix: post);
                     }
                 }
                 // Returns true even when the base type cannot be resolved here and the derived and
@@ -304,7 +304,7 @@ namespace Alviria.S1.MoreWorkers
         /// Returns true when the instance is handled or skipped on purpose. It returns false only
         /// if an exception escapes, and the deferred sewer retry depends on that.
         /// </summary>
-        private static bool ProcessInstance(object __instance, MethodBase originalMethod)
+        private static bool ProcessInstance(object instance, MethodBase originalMethod)
         {
             int id = 0;
             try
@@ -314,8 +314,8 @@ namespace Alviria.S1.MoreWorkers
                     // A Unity instance ID is used when there is one; otherwise an identity hash.
                     // An ID of 0 means the instance could not be identified, so it is processed
                     // without recording it.
-                    id = (__instance as UnityEngine.Component)?.GetInstanceID()
-                         ?? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(__instance);
+                    id = (instance as UnityEngine.Component)?.GetInstanceID()
+                         ?? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(instance);
                 }
                 catch { }
                 if (id != 0)
@@ -324,10 +324,10 @@ namespace Alviria.S1.MoreWorkers
                     _processed.Add(id);
                 }
 
-                var type = __instance.GetType();
+                var type = instance.GetType();
                 // A missing or empty name becomes "(unknown)", and every nameless instance then
                 // shares that key for name-based lookups.
-                string propName = GetMemberValue<string>(__instance, type, nameof(Property.PropertyName)) is string s && !string.IsNullOrEmpty(s) ? s : "(unknown)";
+                string propName = GetMemberValue<string>(instance, type, nameof(Property.PropertyName)) is string s && !string.IsNullOrEmpty(s) ? s : "(unknown)";
 
                 // Prevent double patching by property name as well (some game paths construct multiple instances)
                 if (string.Equals(propName, "Sweatshop", StringComparison.OrdinalIgnoreCase) ||
@@ -347,7 +347,7 @@ namespace Alviria.S1.MoreWorkers
 
                 // cap is read before any changes, so the log below reports the building's original
                 // capacity.
-                var cap = GetMemberValue<int>(__instance, type, nameof(Property.EmployeeCapacity));
+                var cap = GetMemberValue<int>(instance, type, nameof(Property.EmployeeCapacity));
                 bool isAuthoritative = IsAuthoritativeInstance("PropertyPatches.Postfix");
                 if (MoreWorkersPreferences.EnableCoopNetLoggingEffective && isAuthoritative && !_warnedAuthoritativeWithNullNetworkManager)
                 {
@@ -372,7 +372,7 @@ namespace Alviria.S1.MoreWorkers
                 {
                     try
                     {
-                        ApplyExistingOverrides(__instance, type, propName);
+                        ApplyExistingOverrides(instance, type, propName);
                     }
                     catch (Exception ex)
                     {
@@ -382,7 +382,7 @@ namespace Alviria.S1.MoreWorkers
 
                 if (isAuthoritative && MoreWorkersPreferences.UseManualIdlePointsEffective)
                 {
-                    AppendManualPoints(__instance, type, propName);
+                    AppendManualPoints(instance, type, propName);
                 }
 
                 if (isAuthoritative)
@@ -396,7 +396,7 @@ namespace Alviria.S1.MoreWorkers
                         var empProp = type.GetProperty("Employees", BF);
                         if (empProp != null)
                         {
-                            var empVal = empProp.GetValue(__instance, null);
+                            var empVal = empProp.GetValue(instance, null);
                             if (empVal != null)
                             {
                                 if (empVal is ICollection coll) employeeCount = coll.Count;
@@ -409,7 +409,7 @@ namespace Alviria.S1.MoreWorkers
                         }
                     }
                     catch { }
-                    int idleCount = GetIdleCountSafe(__instance, type);
+                    int idleCount = GetIdleCountSafe(instance, type);
                     // Capacity never drops below the current staff count. For example, 4 idle
                     // points and 6 employees give a target of 6, and 2 points are cloned.
                     int target = idleCount;
@@ -419,10 +419,10 @@ namespace Alviria.S1.MoreWorkers
                     int missing = target - idleCount;
                     if (missing > 0)
                     {
-                        if (!EnsureIdlePoints(__instance, type, missing))
+                        if (!EnsureIdlePoints(instance, type, missing))
                         {
                             // Couldn't add points; clamp capacity to what the property actually has.
-                            idleCount = GetIdleCountSafe(__instance, type);
+                            idleCount = GetIdleCountSafe(instance, type);
                             // When cloning fails, capacity can fall below the employee count. For
                             // example, 0 points and 3 employees give a capacity of 0.
                             if (target > idleCount) target = idleCount;
@@ -432,14 +432,14 @@ namespace Alviria.S1.MoreWorkers
 
                     if (target != cap)
                     {
-                        SetMemberValue(__instance, type, nameof(Property.EmployeeCapacity), target);
+                        SetMemberValue(instance, type, nameof(Property.EmployeeCapacity), target);
                         Log.Msg($"{propName}: EmployeeCapacity {cap} -> {target} (+{target - cap})");
                     }
                     try
                     {
                         // Sent after capacity and layout are final, so guests get the finished
                         // state.
-                        MoreWorkersNet.NotifyHostPropertyChanged(__instance, propName);
+                        MoreWorkersNet.NotifyHostPropertyChanged(instance, propName);
                     }
                     catch (Exception ex)
                     {
@@ -452,7 +452,7 @@ namespace Alviria.S1.MoreWorkers
                     {
                         // A guest never computes capacity itself; it relies only on the host's
                         // cached layout.
-                        MoreWorkersNet.TryApplyCachedLayoutToInstance(__instance, type, propName);
+                        MoreWorkersNet.TryApplyCachedLayoutToInstance(instance, type, propName);
                     }
                     catch (Exception ex)
                     {
@@ -462,7 +462,7 @@ namespace Alviria.S1.MoreWorkers
 
                 if ((MoreWorkersPreferences.AuthoringMode?.Value ?? false) && MoreWorkersPreferences.VisualizeIdlePointsEffective)
                 {
-                    DebugMarkers.DrawForInstance(__instance);
+                    DebugMarkers.DrawForInstance(instance);
                 }
 
                 // ---- Property index registration (authoring fast path) ----
@@ -475,7 +475,7 @@ namespace Alviria.S1.MoreWorkers
                     bool anchorSet = false;
                     Vector3[] idlePositions = null;
                     var h = Handles(type);
-                    object idleValue = h.IdleProp != null ? h.IdleProp.GetValue(__instance) : h.IdleField?.GetValue(__instance);
+                    object idleValue = h.IdleProp != null ? h.IdleProp.GetValue(instance) : h.IdleField?.GetValue(instance);
                     if (idleValue is Il2CppReferenceArray<Transform> idleArr && idleArr.Length > 0)
                     {
                         Vector3 sum = Vector3.zero;
@@ -496,16 +496,16 @@ namespace Alviria.S1.MoreWorkers
                     if (!anchorSet)
                     {
                         // fallback: component/root position
-                        if (__instance is Component comp) { anchor = comp.transform.position; anchorSet = true; }
+                        if (instance is Component comp) { anchor = comp.transform.position; anchorSet = true; }
                     }
                     if (anchorSet)
                     {
-                        PropertyIndex.Register(__instance, propName, anchor, idlePositions);
+                        PropertyIndex.Register(instance, propName, anchor, idlePositions);
                     }
                 }
                 catch { }
 
-                return true; // allow original
+                return true;
             }
             catch (Exception ex)
             {
@@ -609,14 +609,14 @@ namespace Alviria.S1.MoreWorkers
         }
 
         // ---------- Il2Cpp array helpers ----------
-        private static Il2CppReferenceArray<Transform> Append(Il2CppReferenceArray<Transform> il, Transform item)
+        private static Il2CppReferenceArray<Transform> Append(Il2CppReferenceArray<Transform> arr, Transform item)
         {
             // A null source is treated as empty. For example, Append(null, x) gives a one-element
             // array.
-            int len = il?.Length ?? 0;
+            int len = arr?.Length ?? 0;
             var next = new Il2CppReferenceArray<Transform>(len + 1);
-            if (il != null)
-                for (int i = 0; i < len; i++) next[i] = il[i];
+            if (arr != null)
+                for (int i = 0; i < len; i++) next[i] = arr[i];
             next[len] = item;
             return next;
         }
@@ -733,7 +733,7 @@ namespace Alviria.S1.MoreWorkers
                 int n = positions.Count;
                 if (n == 0) return 0;
 
-                var arr2 = new Il2CppReferenceArray<Transform>((long)n);
+                var createdPoints = new Il2CppReferenceArray<Transform>((long)n);
                 for (int i = 0; i < n; i++)
                 {
                     var w = positions[i];
@@ -753,16 +753,16 @@ namespace Alviria.S1.MoreWorkers
                     }
                     catch { }
 
-                    arr2[i] = t;
+                    createdPoints[i] = t;
                 }
 
                 // This replaces the whole array, which is empty or null in this branch.
-                if (typeHandles.IdleProp != null) typeHandles.IdleProp.SetValue(instance, arr2);
-                else typeHandles.IdleField.SetValue(instance, arr2);
+                if (typeHandles.IdleProp != null) typeHandles.IdleProp.SetValue(instance, createdPoints);
+                else typeHandles.IdleField.SetValue(instance, createdPoints);
                 return n;
             }
 
-            // Template for cloning a new child while keeping it under the property root.
+            // Template for cloning: the first non-null existing idle point.
             Transform template = null;
             for (int i = 0; i < idleArray.Length; i++)
             {
@@ -796,11 +796,10 @@ namespace Alviria.S1.MoreWorkers
                 var clone = UnityEngine.Object.Instantiate(template, pos, wp.Rotation);
                 if (clone == null) continue;
 
-                var c = clone as Component;
                 try
                 {
                     // Avoid relying on go.name (null in Il2Cpp).
-                    if (c.gameObject != null) c.gameObject.name = (template.gameObject?.name ?? "IdlePoint") + " (MW_MANUAL)";
+                    if (clone.gameObject != null) clone.gameObject.name = (template.gameObject?.name ?? "IdlePoint") + " (MW_MANUAL)";
                 }
                 catch { }
 
@@ -948,7 +947,7 @@ namespace Alviria.S1.MoreWorkers
         /// </summary>
         internal static void ClearProcessed()
         {
-            // Called on scene unload to drop references for destroyed instances
+            // Called on scene load so instance IDs from the previous scene are forgotten
             _processed.Clear();
         }
 
@@ -971,9 +970,9 @@ namespace Alviria.S1.MoreWorkers
             int touched = 0;
             try
             {
-                // Gather candidates from multiple sources: index, authoring static list, and name scan
-                var candidates = new HashSet<int>();
-                var list = new List<object>();
+                // Gather candidates from multiple sources: index, the base type's static list, and a scene scan
+                var seen = new HashSet<int>();
+                var instances = new List<object>();
 
                 // 1) From index snapshot
                 try
@@ -989,9 +988,9 @@ namespace Alviria.S1.MoreWorkers
                             int id = 0;
                             try { id = c.GetInstanceID(); } catch { }
                             // An ID of 0 cannot be deduplicated, so that instance is always added.
-                            if (id == 0 || candidates.Add(id))
+                            if (id == 0 || seen.Add(id))
                             {
-                                list.Add(c);
+                                instances.Add(c);
                             }
                         }
                     }
@@ -1009,29 +1008,28 @@ namespace Alviria.S1.MoreWorkers
                             var comp = inst as Component;
                             int id = 0;
                             try { id = comp != null ? comp.GetInstanceID() : System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(inst); } catch { }
-                            if (id == 0 || candidates.Add(id)) list.Add(inst);
+                            if (id == 0 || seen.Add(id)) instances.Add(inst);
                         }
                     }
                 }
                 catch { }
 
                 // 3) Fallback: scan scene Transforms for components that look like property instances
-                if (list.Count == 0)
+                if (instances.Count == 0)
                 {
-                    var scene = ProbeSceneForPropertyComponents();
-                    foreach (var comp in scene)
+                    foreach (var comp in ProbeSceneForPropertyComponents())
                     {
                         int id = 0; try { id = comp.GetInstanceID(); } catch { }
-                        if (id == 0 || candidates.Add(id)) list.Add(comp);
+                        if (id == 0 || seen.Add(id)) instances.Add(comp);
                     }
                 }
 
                 // Apply
-                for (int i = 0; i < list.Count; i++)
+                for (int i = 0; i < instances.Count; i++)
                 {
                     try
                     {
-                        if (ReapplyCapacityForInstance(list[i])) touched++;
+                        if (ReapplyCapacityForInstance(instances[i])) touched++;
                     }
                     catch { }
                 }

@@ -325,7 +325,7 @@ namespace Alviria.S1.MoreWorkers
         /// Returns true when the instance was handled, skipped or already processed, and false only
         /// if an exception escaped. The deferred sewer retry depends on that false.
         /// </summary>
-        private static bool ProcessInstance(object __instance, MethodBase originalMethod)
+        private static bool ProcessInstance(object instance, MethodBase originalMethod)
         {
             // Prevent double-processing this exact instance
             int key = 0;
@@ -333,7 +333,7 @@ namespace Alviria.S1.MoreWorkers
             {
                 // A key of 0 means no ID could be taken. In that case duplicate suppression is
                 // skipped and the instance may be processed more than once.
-                try { key = (__instance as Component)?.GetInstanceID() ?? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(__instance); } catch { }
+                try { key = (instance as Component)?.GetInstanceID() ?? System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(instance); } catch { }
                 if (key != 0)
                 {
                     if (_processed.Contains(key)) return true;
@@ -342,8 +342,8 @@ namespace Alviria.S1.MoreWorkers
                     _processed.Add(key);
                 }
 
-                var type = __instance.GetType();
-                string name = GetMemberValue<string>(__instance, type, "PropertyName");
+                var type = instance.GetType();
+                string name = GetMemberValue<string>(instance, type, "PropertyName");
                 if (string.IsNullOrEmpty(name))
                 {
                     name = "(unknown)";
@@ -370,7 +370,7 @@ namespace Alviria.S1.MoreWorkers
 
                 // The capacity read before any change, used only for the change check and the log
                 // line.
-                int original = GetMemberValue<int>(__instance, type, "EmployeeCapacity");
+                int original = GetMemberValue<int>(instance, type, "EmployeeCapacity");
 
                 // Determine whether this instance is allowed to author the property changes.
                 bool authoritative = IsAuthoritativeInstance("PropertyPatches.Postfix");
@@ -403,7 +403,7 @@ namespace Alviria.S1.MoreWorkers
                 {
                     // Moves existing points before manual points are appended. Manual dedup then
                     // compares against the moved positions.
-                    try { ApplyExistingOverrides(__instance, type, name); }
+                    try { ApplyExistingOverrides(instance, type, name); }
                     catch (Exception e) { CoopNetLog.ExceptionOnce("PropertyPatches.ApplyExistingOverrides", e, "Authority", "ApplyExistingOverrides failed"); }
                 }
 
@@ -412,7 +412,7 @@ namespace Alviria.S1.MoreWorkers
                 {
                     // This must run before the idle count is read, otherwise manual points would
                     // not raise capacity.
-                    AppendManualPoints(__instance, type, name);
+                    AppendManualPoints(instance, type, name);
                 }
 
                 if (authoritative)
@@ -427,7 +427,7 @@ namespace Alviria.S1.MoreWorkers
                     var employedProp = type.GetProperty("Employees", bf);
                     if (employedProp != null)
                     {
-                        var employedVal = employedProp.GetValue(__instance, null);
+                        var employedVal = employedProp.GetValue(instance, null);
                         if (employedVal != null)
                         {
                             if (employedVal is System.Collections.ICollection coll)
@@ -446,7 +446,7 @@ namespace Alviria.S1.MoreWorkers
                     }
                 }
                 catch { }
-                int idleCap = GetIdleCountSafe(__instance, type);
+                int idleCap = GetIdleCountSafe(instance, type);
                 // Example: 4 idle points and 6 employees gives desired 6, so 2 points are cloned.
                 // With no template to clone from, desired is clamped back to 4.
                 int desired = idleCap;
@@ -457,9 +457,9 @@ namespace Alviria.S1.MoreWorkers
                 if (desired > idleCap)
                 {
                     int toAdd = desired - idleCap;
-                    if (!EnsureIdlePoints(__instance, type, toAdd))
+                    if (!EnsureIdlePoints(instance, type, toAdd))
                     {
-                        idleCap = GetIdleCountSafe(__instance, type);
+                        idleCap = GetIdleCountSafe(instance, type);
                         if (desired > idleCap)
                         {
                             // Capacity can end up below the employee count here, since there are
@@ -472,24 +472,24 @@ namespace Alviria.S1.MoreWorkers
                     // When desired equals the original, nothing is written and nothing is logged.
                     if (desired != original)
                     {
-                        SetMemberValue(__instance, type, "EmployeeCapacity", desired);
+                        SetMemberValue(instance, type, "EmployeeCapacity", desired);
                         Log.Msg($"{name}: EmployeeCapacity {original} -> {desired} (+{desired - original})");
                     }
 
                 // Sync authored idle points to clients without relying on name-specific replication calls.
-                try { MoreWorkersNet.NotifyHostPropertyChanged(__instance, name); }
+                try { MoreWorkersNet.NotifyHostPropertyChanged(instance, name); }
                 catch (Exception e) { CoopNetLog.ExceptionOnce("PropertyPatches.NotifyHostPropertyChanged", e, "Sync", "NotifyHostPropertyChanged failed"); }
                 }
                 else
                 {
                     // Non-host clients can apply a host-provided layout as a last resort
-                    try { MoreWorkersNet.TryApplyCachedLayoutToInstance(__instance, type, name); }
+                    try { MoreWorkersNet.TryApplyCachedLayoutToInstance(instance, type, name); }
                     catch (Exception e) { CoopNetLog.ExceptionOnce("PropertyPatches.TryApplyCachedLayoutToInstance", e, "Layout", "TryApplyCachedLayoutToInstance failed"); }
                 }
 
                 if (MoreWorkersPreferences.AuthoringMode?.Value == true && MoreWorkersPreferences.VisualizeIdlePointsEffective)
                 {
-                    DebugMarkers.DrawForInstance(__instance);
+                    DebugMarkers.DrawForInstance(instance);
                 }
 
                 // Cache a PropertyIndex entry so this instance can be targeted later.
@@ -501,7 +501,7 @@ namespace Alviria.S1.MoreWorkers
                     Vector3 anchor = Vector3.zero;
                     var idleProp = type.GetProperty("EmployeeIdlePoints", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
                     var idleField = type.GetField("EmployeeIdlePoints", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-                    var idleValue = idleProp != null ? idleProp.GetValue(__instance) : idleField?.GetValue(__instance);
+                    var idleValue = idleProp != null ? idleProp.GetValue(instance) : idleField?.GetValue(instance);
                     var idleArr = idleValue as Transform[];
                     bool anchorSet = false;
                     Vector3[] slotPositions = null;
@@ -518,7 +518,7 @@ namespace Alviria.S1.MoreWorkers
                     }
                     if (!anchorSet)
                     {
-                        var comp = __instance as Component;
+                        var comp = instance as Component;
                         if (comp != null) { anchor = comp.transform.position; anchorSet = true; }
                     }
                     // Objects that are not components and have no idle points are never
@@ -526,7 +526,7 @@ namespace Alviria.S1.MoreWorkers
                     // index.
                     if (anchorSet)
                     {
-                        PropertyIndex.Register(__instance, name, anchor, slotPositions);
+                        PropertyIndex.Register(instance, name, anchor, slotPositions);
                     }
                 }
                 catch { }
@@ -877,8 +877,6 @@ namespace Alviria.S1.MoreWorkers
                 return 0;
             }
 
-            var templateTransform = template;
-
             int added = 0;
             foreach (var p in points)
             {
@@ -904,7 +902,7 @@ namespace Alviria.S1.MoreWorkers
 
                 // Clones copy the template's components, so they act like engine-authored points.
                 // They are not parented to the owner.
-                var clone = UnityEngine.Object.Instantiate(templateTransform, pos, p.Rotation);
+                var clone = UnityEngine.Object.Instantiate(template, pos, p.Rotation);
                 if (clone == null)
                 {
                     continue;
@@ -913,11 +911,10 @@ namespace Alviria.S1.MoreWorkers
                 // Tag the runtime-created GameObject, not the Transform component.
                 try
                 {
-                    var cloneTransform = clone;
-                    var tagOwner = cloneTransform.gameObject;
+                    var tagOwner = clone.gameObject;
                     if (tagOwner != null)
                     {
-                        tagOwner.name = $"{templateTransform.gameObject?.name ?? "IdlePoint"} (MW_MANUAL)";
+                        tagOwner.name = $"{template.gameObject?.name ?? "IdlePoint"} (MW_MANUAL)";
                     }
                 }
                 catch { }
