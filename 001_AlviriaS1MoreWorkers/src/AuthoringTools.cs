@@ -38,7 +38,7 @@ namespace Alviria.S1.MoreWorkers
         private static GUIStyle _bgStyle;           // style that paints _bgTex (created once)
         private static bool _backgroundFailureLogged; // gate so a failing texture creation warns once
 
-        // Called from Plugin.OnSceneWasLoaded so selection re-derives in-scene after travel.
+        // Called from MoreWorkersMod.OnSceneWasLoaded so selection re-derives in-scene after travel.
         internal static void OnSceneLoaded()
         {
             _selectedInstance = null;
@@ -96,8 +96,7 @@ namespace Alviria.S1.MoreWorkers
                         // The probe starts half a metre below the anchor so a camera or head
                         // height lands closer to the floor before navmesh sampling within the snap
                         // radius.
-                        var snapped = SnapToGroundPosition(pos - Vector3.up * 0.5f, out var _);
-                        pos = snapped;
+                        pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
                     }
                     // The cached instance may be null when selection came only from a name, so the
                     // instance is resolved from the name as a fallback.
@@ -193,10 +192,10 @@ namespace Alviria.S1.MoreWorkers
                 }
 
                 // Selection keys (only when authoring is on)
-                var overrideModCfg = MoreWorkersPreferences.OverrideExistingKey?.Value ?? KeyCode.F8;
+                var overrideKey = MoreWorkersPreferences.OverrideExistingKey?.Value ?? KeyCode.F8;
                 bool shiftHeld = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
 
-                if (Input.GetKeyDown(overrideModCfg))
+                if (Input.GetKeyDown(overrideKey))
                 {
                     // Shift plus the key selects; the key alone moves, so a selection step must
                     // always come before a move.
@@ -282,20 +281,20 @@ namespace Alviria.S1.MoreWorkers
             float lineH = style.fontSize + 6f;
             string[] lines = new[] { l1, l2, l3, l4 };
             // Auto-size background to the widest line so long selection paths don't overflow.
-            float maxWLocal = 0f;
+            float maxWidth = 0f;
             for (int i = 0; i < lines.Length; i++)
             {
                 Vector2 sz = style.CalcSize(new GUIContent(lines[i]));
-                if (sz.x > maxWLocal) maxWLocal = sz.x;
+                if (sz.x > maxWidth) maxWidth = sz.x;
             }
             // The box width is capped at the safe-area width minus margins, but never below 100
             // pixels.
             float maxAvailW = Mathf.Max(100f, Screen.safeArea.xMax - x - 10f);
-            maxWLocal = Mathf.Min(maxWLocal + 2f, maxAvailW);
-            float padXLocal = 6f;
+            maxWidth = Mathf.Min(maxWidth + 2f, maxAvailW);
+            float pad = 6f;
             // The 6-pixel padding is added on every side; for a 300-pixel-wide text block the box
             // is 312 wide and 104 + 12 = 116 tall.
-            Rect boxR = new Rect(x - padXLocal, y - padXLocal, maxWLocal + padXLocal * 2f, lineH * lines.Length + padXLocal * 2f);
+            Rect boxR = new Rect(x - pad, y - pad, maxWidth + pad * 2f, lineH * lines.Length + pad * 2f);
 
             // Save and set GUI state safely
             Color prevColor = GUI.color;
@@ -307,10 +306,10 @@ namespace Alviria.S1.MoreWorkers
                 GUI.color = Color.white;
 
                 // Draw overlay labels line by line with explicit shadow
-                DrawShadowedLabel(new Rect(x, y, maxWLocal, lineH), l1, style, shadow); y += lineH;
-                DrawShadowedLabel(new Rect(x, y, maxWLocal, lineH), l2, style, shadow); y += lineH;
-                DrawShadowedLabel(new Rect(x, y, maxWLocal, lineH), l3, style, shadow); y += lineH;
-                DrawShadowedLabel(new Rect(x, y, maxWLocal, lineH), l4, style, shadow);
+                DrawShadowedLabel(new Rect(x, y, maxWidth, lineH), l1, style, shadow); y += lineH;
+                DrawShadowedLabel(new Rect(x, y, maxWidth, lineH), l2, style, shadow); y += lineH;
+                DrawShadowedLabel(new Rect(x, y, maxWidth, lineH), l3, style, shadow); y += lineH;
+                DrawShadowedLabel(new Rect(x, y, maxWidth, lineH), l4, style, shadow);
             }
             finally
             {
@@ -324,10 +323,10 @@ namespace Alviria.S1.MoreWorkers
         /// </summary>
         private static void DrawShadowedLabel(Rect r, string text, GUIStyle style, GUIStyle shadow)
         {
-            Rect shadowOffset = r;
-            shadowOffset.x += 1f;
-            shadowOffset.y += 1f;
-            GUI.Label(shadowOffset, text, shadow);
+            Rect shadowRect = r;
+            shadowRect.x += 1f;
+            shadowRect.y += 1f;
+            GUI.Label(shadowRect, text, shadow);
             GUI.Label(r, text, style);
         }
 
@@ -467,8 +466,7 @@ namespace Alviria.S1.MoreWorkers
                 if (template == null) return;
 
                 // Prevent creating points that are "too close" to existing ones.
-                const float minDist = 0.25f; // meters
-                float minSqr = minDist * minDist;
+                float minSqr = MinManualIdleDistanceMeters * MinManualIdleDistanceMeters;
 
                 for (int i = 0; i < arr.Length; i++)
                 {
@@ -482,10 +480,7 @@ namespace Alviria.S1.MoreWorkers
                 }
 
                 var rot2 = Quaternion.Euler(0f, yaw, 0f);
-                var newT = UnityEngine.Object.Instantiate(template, pos, rot2);
-                if (newT == null) return;
-
-                var newTransform = newT as UnityEngine.Transform;
+                var newTransform = UnityEngine.Object.Instantiate(template, pos, rot2);
                 if (newTransform == null) return;
 
                 // Tag the newly created manual idle point so existing-idle selection and scene repopulation cannot
@@ -917,8 +912,7 @@ namespace Alviria.S1.MoreWorkers
 
                 if (MoreWorkersPreferences.SnapToGroundEffective)
                 {
-                    var snapped = SnapToGroundPosition(pos - Vector3.up * 0.5f, out var _);
-                    pos = snapped;
+                    pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
                 }
 
                 // Prevent moving the selected existing point to within a minimum distance of another point.
@@ -931,8 +925,7 @@ namespace Alviria.S1.MoreWorkers
                     var arr = (pi != null ? pi.GetValue(instance, null) : fi?.GetValue(instance)) as Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.Transform>;
                     if (arr != null && arr.Length > 0)
                     {
-                        float minDist = 0.25f;
-                        float minSqr = minDist * minDist;
+                        float minSqr = MinManualIdleDistanceMeters * MinManualIdleDistanceMeters;
                         for (int i = 0; i < arr.Length; i++)
                         {
                             // The selected point is skipped so a small adjustment of its own
@@ -1029,8 +1022,7 @@ namespace Alviria.S1.MoreWorkers
 
                 if (MoreWorkersPreferences.SnapToGroundEffective)
                 {
-                    var snapped = SnapToGroundPosition(pos - Vector3.up * 0.5f, out var _);
-                    pos = snapped;
+                    pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
                 }
 
                 // Prevent moving the selected manual point to within a minimum distance of another idle point.
@@ -1043,8 +1035,7 @@ namespace Alviria.S1.MoreWorkers
                     var arr = (pi != null ? pi.GetValue(instance, null) : fi?.GetValue(instance)) as Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppReferenceArray<UnityEngine.Transform>;
                     if (arr != null && arr.Length > 0)
                     {
-                        float minDist = 0.25f;
-                        float minSqr = minDist * minDist;
+                        float minSqr = MinManualIdleDistanceMeters * MinManualIdleDistanceMeters;
                         for (int i = 0; i < arr.Length; i++)
                         {
                             var tr = arr[i];
@@ -1261,9 +1252,9 @@ namespace Alviria.S1.MoreWorkers
                     foreach (var empObj in enumerable)
                     {
                         if (empObj == null) continue;
-                        var emp = TryGetIdlePointForEmployee(empObj);
-                        if (emp == null) continue;
-                        if (emp == candidate) return true;
+                        var idlePoint = TryGetIdlePointForEmployee(empObj);
+                        if (idlePoint == null) continue;
+                        if (idlePoint == candidate) return true;
                     }
                     return false;
                 }
@@ -1283,9 +1274,9 @@ namespace Alviria.S1.MoreWorkers
                     object empObj = null;
                     try { empObj = itemPropEmp.GetValue(employeesObj, new object[] { i }); } catch { }
                     if (empObj == null) continue;
-                    var emp = TryGetIdlePointForEmployee(empObj);
-                    if (emp == null) continue;
-                    if (emp == candidate) return true;
+                    var idlePoint = TryGetIdlePointForEmployee(empObj);
+                    if (idlePoint == null) continue;
+                    if (idlePoint == candidate) return true;
                 }
             }
             catch { /* best-effort safety check */ }
@@ -1480,7 +1471,7 @@ namespace Alviria.S1.MoreWorkers
         {
             try
             {
-                // If the object is a Component, prefer its root transform
+                // If the object is a Component, use its own transform's position
                 if (inst is Component c && c != null) return c.transform.position;
 
                 // Else use the average of the existing idle points
@@ -1656,11 +1647,9 @@ namespace Alviria.S1.MoreWorkers
         {
             // Both the plain and the Il2Cpp-prefixed namespace names are tried so the lookup works
             // with either form of the generated type name.
-            var t = FindTypeByNames(
+            return FindTypeByNames(
                 "ScheduleOne.Property.Property",
                 "Il2CppScheduleOne.Property.Property");
-            if (t != null) return t;
-            return null;
         }
 
         private static Component TryResolveInstanceByName(string name)

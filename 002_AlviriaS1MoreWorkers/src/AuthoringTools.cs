@@ -17,7 +17,7 @@ internal static class AuthoringTools
     private static int _selectedExistingIndex = -1; // index within EmployeeIdlePoints
     private static string? _selectedExistingProperty; // property name for which _selectedExistingIndex is valid
     private static int _selectedManualIndex = -1; // index within manual points.json for a property
-    private static string? _selectedManualProperty; // property typed for selection
+    private static string? _selectedManualProperty; // property name for which _selectedManualIndex is valid
     private static int _selectedManualIdleIndex = -1; // index into live EmployeeIdlePoints for a selected manual idle transform
     internal static void OnSceneLoaded()
     {
@@ -49,12 +49,12 @@ internal static class AuthoringTools
 
             if (MoreWorkersPreferences.EnableHotkeysEffective)
             {
-                var k1 = MoreWorkersPreferences.CaptureKey?.Value ?? KeyCode.F9;
-                var k2 = MoreWorkersPreferences.ReloadKey?.Value ?? KeyCode.F10;
-                var k3 = MoreWorkersPreferences.RemoveKey?.Value ?? KeyCode.F11;
+                var captureKey = MoreWorkersPreferences.CaptureKey?.Value ?? KeyCode.F9;
+                var reloadKey = MoreWorkersPreferences.ReloadKey?.Value ?? KeyCode.F10;
+                var removeKey = MoreWorkersPreferences.RemoveKey?.Value ?? KeyCode.F11;
 
                 // Capture: always ensure a valid selection, then append
-                if (Input.GetKeyDown(k1))
+                if (Input.GetKeyDown(captureKey))
                 {
                     try
                     {
@@ -83,11 +83,10 @@ internal static class AuthoringTools
                         // Optional snap using helper below
                         if (MoreWorkersPreferences.SnapToGroundEffective)
                         {
-                            bool _snap;
                             // The sample point is lowered 0.5 m below the reference transform, so
                             // the nav mesh or ground search starts nearer the floor than a camera
                             // height would.
-                            pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _snap);
+                            pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
                         }
                         // Prevent accidental duplicate tiny positions (too-close to any existing idle point, including manual ones)
                         var prop = _selectedInstance ?? TryResolveInstanceByName(_selectedName!);
@@ -116,7 +115,7 @@ internal static class AuthoringTools
                 }
 
                 // Reload points.json and rebuild markers
-                if (Input.GetKeyDown(k2))
+                if (Input.GetKeyDown(reloadKey))
                 {
                     try
                     {
@@ -128,7 +127,7 @@ internal static class AuthoringTools
                         }
                         ManualIdlePoints.Reload();
                         DebugMarkers.RebuildAll();
-                        // Clear stale selection after JSON mutation; reselect on next update
+                        // Clear the stale selection after reloading points.json and reselect the nearest property now
                         _selectedInstance = null;
                         _selectedName = null;
                         try { EnsureSelectionFromNearest(); } catch { }
@@ -139,7 +138,7 @@ internal static class AuthoringTools
                 }
 
                 // Remove last manual point for selected property, if any
-                if (Input.GetKeyDown(k3))
+                if (Input.GetKeyDown(removeKey))
                 {
                     try
                     {
@@ -301,9 +300,9 @@ internal static class AuthoringTools
 
     private static void DrawShadowedLabel(Rect r, string text, GUIStyle style, GUIStyle shadow)
     {
-        var o = r;
-        o.x += 1f; o.y += 1f;
-        GUI.Label(o, text, shadow);
+        var shadowRect = r;
+        shadowRect.x += 1f; shadowRect.y += 1f;
+        GUI.Label(shadowRect, text, shadow);
         GUI.Label(r, text, style);
     }
 
@@ -376,14 +375,13 @@ internal static class AuthoringTools
     private static void TryAppendLivePoint(object instanceObj, Vector3 pos, float yaw)
     {
         if (instanceObj == null) { return; }
-        var inst = (object)instanceObj;
         try
         {
-            var t = inst.GetType();
+            var t = instanceObj.GetType();
             var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             var prop = t.GetProperty("EmployeeIdlePoints", bf);
             var field = prop == null ? t.GetField("EmployeeIdlePoints", bf) : null;
-            var arr = (prop?.GetValue(inst, null) ?? field?.GetValue(inst)) as Transform[];
+            var arr = (prop?.GetValue(instanceObj, null) ?? field?.GetValue(instanceObj)) as Transform[];
             // With no array at all, or an empty one, a new GameObject is made under the property's
             // transform as the only entry. This needs the instance to be a Component to have a
             // parent; otherwise the point stays JSON-only.
@@ -392,7 +390,7 @@ internal static class AuthoringTools
                 // Create the first idle point anchor if none exists. This makes
                 // manual points fully usable on properties that originally had
                 // no idle transforms in the Property object.
-                Component? owner = inst as Component;
+                Component? owner = instanceObj as Component;
                 if (owner == null) { return; }
 
                 var rot0 = Quaternion.Euler(0f, yaw, 0f);
@@ -407,8 +405,8 @@ internal static class AuthoringTools
 
                 var newArr0 = new Transform[1];
                 newArr0[0] = anchor;
-                if (prop != null) { prop.SetValue(inst, newArr0, null); }
-                else if (field != null) { field.SetValue(inst, newArr0); }
+                if (prop != null) { prop.SetValue(instanceObj, newArr0, null); }
+                else if (field != null) { field.SetValue(instanceObj, newArr0); }
                 return;
             }
 
@@ -427,30 +425,26 @@ internal static class AuthoringTools
             if (template == null) { return; }
 
             // Skip if duplicate within epsilon
-            Transform baseTemplate = template!;
             for (int i = 0; i < arr.Length; i++)
             {
                 Transform? a = arr[i];
-                // 0.0625 is 0.25 squared, the same spacing as MinManualIdleDistanceMeters. A point
-                // already within 0.25 m is not added twice to the live array, even though it was
-                // written to JSON.
-                if (a != null && (a.position - pos).sqrMagnitude <= 0.0625f) { return; }
+                // The same spacing as MinManualIdleDistanceMeters, squared. A point already within
+                // 0.25 m is not added twice to the live array, even though it was written to JSON.
+                if (a != null && (a.position - pos).sqrMagnitude <= MinManualIdleDistanceMeters * MinManualIdleDistanceMeters) { return; }
             }
 
             var rot = Quaternion.Euler(0f, yaw, 0f);
-            var inst2 = UnityEngine.Object.Instantiate(baseTemplate, pos, rot);
-            if (inst2 == null) { return; }
-            var tr2 = inst2 as Transform;
-            if (tr2 == null) { return; }
+            var clone = UnityEngine.Object.Instantiate(template, pos, rot);
+            if (clone == null) { return; }
             // The " (MW_MANUAL)" suffix is the only thing that marks a transform as manual.
             // Selection, removal, nearest-property distance and the filtered existing count all
             // look for "MW_MANUAL" in the GameObject name.
-            try { if (tr2.gameObject != null) { tr2.gameObject.name = (template!.gameObject?.name ?? "IdlePoint") + " (MW_MANUAL)"; } } catch { }
+            try { if (clone.gameObject != null) { clone.gameObject.name = (template!.gameObject?.name ?? "IdlePoint") + " (MW_MANUAL)"; } } catch { }
             int oldLen = arr.Length;
             var newArr = new Transform[oldLen + 1];
             if (oldLen > 0) System.Array.Copy(arr, newArr, oldLen);
-            newArr[oldLen] = tr2;
-            if (prop != null) prop.SetValue(inst, newArr, null); else field!.SetValue(inst, newArr);
+            newArr[oldLen] = clone;
+            if (prop != null) prop.SetValue(instanceObj, newArr, null); else field!.SetValue(instanceObj, newArr);
         }
         catch { }
     }
@@ -632,12 +626,12 @@ internal static class AuthoringTools
                             var tr = arr[manualIdleIndex];
                             if (tr != null)
                             {
-                                Vector3 refPos = tr.position;
+                                Vector3 manualPos = tr.position;
                                 float best = float.MaxValue;
                                 int bestIdx = -1;
                                 for (int i = 0; i < mpoints.Count; i++)
                                 {
-                                    float d = Vector3.Distance(refPos, mpoints[i].Position);
+                                    float d = Vector3.Distance(manualPos, mpoints[i].Position);
                                     if (d < best) { best = d; bestIdx = i; }
                                 }
                                 manualJsonIndex = bestIdx;
@@ -751,7 +745,7 @@ internal static class AuthoringTools
             if (arr == null || arr.Length == 0) return -1;
 
             int best = -1;
-            float bestSqr = float.MaxValue;
+            float bestDist = float.MaxValue;
             for (int i = 0; i < arr.Length; i++)
             {
                 var tr = arr[i];
@@ -773,9 +767,9 @@ internal static class AuthoringTools
                 catch { }
 
                 float d = Vector3.Distance(refPos, tr.position);
-                if (d < bestSqr)
+                if (d < bestDist)
                 {
-                    bestSqr = d;
+                    bestDist = d;
                     best = i;
                 }
             }
@@ -794,13 +788,13 @@ internal static class AuthoringTools
             var list = ManualIdlePoints.GetForProperty(propertyName);
             if (list == null || list.Count == 0) return -1;
             int best = -1;
-            float bestSqr = float.MaxValue;
+            float bestDist = float.MaxValue;
             for (int i = 0; i < list.Count; i++)
             {
                 float d = Vector3.Distance(refPos, list[i].Position);
-                if (d < bestSqr)
+                if (d < bestDist)
                 {
-                    bestSqr = d;
+                    bestDist = d;
                     best = i;
                 }
             }
@@ -845,38 +839,38 @@ internal static class AuthoringTools
             }
 
             // Build a target position based on current camera/player
-            var t = GetRefTransform();
-            if (t == null)
+            var refTransform = GetRefTransform();
+            if (refTransform == null)
             {
                 Log.Msg("Cannot move existing idle point: no camera/player reference available.");
                 return;
             }
-            Vector3 pos = t.position;
-            Vector3 fwd = t.forward; fwd.y = 0; if (fwd.sqrMagnitude < 0.000001f) fwd = Vector3.forward;
+            Vector3 pos = refTransform.position;
+            Vector3 fwd = refTransform.forward; fwd.y = 0; if (fwd.sqrMagnitude < 0.000001f) fwd = Vector3.forward;
             float yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             if (MoreWorkersPreferences.SnapToGroundEffective)
             {
-                bool _snap; pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _snap);
+                pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
             }
 
             // Guard: do not allow to move an existing idle point onto another idle point
             // for the same property if it would be too close.
             try
             {
-                var t2 = instObj.GetType();
-                var bf2 = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                var prop2 = t2.GetProperty("EmployeeIdlePoints", bf2);
-                var field2 = prop2 == null ? t2.GetField("EmployeeIdlePoints", bf2) : null;
-                var arr2 = (prop2?.GetValue(instObj, null) ?? field2?.GetValue(instObj)) as Transform[];
-                if (arr2 != null && arr2.Length > 0)
+                var type = instObj.GetType();
+                var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                var prop = type.GetProperty("EmployeeIdlePoints", bf);
+                var field = prop == null ? type.GetField("EmployeeIdlePoints", bf) : null;
+                var arr = (prop?.GetValue(instObj, null) ?? field?.GetValue(instObj)) as Transform[];
+                if (arr != null && arr.Length > 0)
                 {
                     float minSqr = MinManualIdleDistanceMeters * MinManualIdleDistanceMeters;
-                    for (int i = 0; i < arr2.Length; i++)
+                    for (int i = 0; i < arr.Length; i++)
                     {
                         // The selected point is skipped so that a small nudge of itself is not
                         // rejected as too close. Manual points still count as obstacles.
                         if (i == _selectedExistingIndex) continue;
-                        var tr = arr2[i];
+                        var tr = arr[i];
                         if (tr == null) continue;
                         if ((tr.position - pos).sqrMagnitude <= minSqr)
                         {
@@ -897,10 +891,10 @@ internal static class AuthoringTools
 
             try
             {
-                var t3 = instObj.GetType();
+                var type = instObj.GetType();
                 var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                var prop = t3.GetProperty("EmployeeIdlePoints", bf);
-                var field = prop == null ? t3.GetField("EmployeeIdlePoints", bf) : null;
+                var prop = type.GetProperty("EmployeeIdlePoints", bf);
+                var field = prop == null ? type.GetField("EmployeeIdlePoints", bf) : null;
                 var arr = (prop?.GetValue(instObj, null) ?? field?.GetValue(instObj)) as Transform[];
                 if (arr != null && _selectedExistingIndex >= 0 && _selectedExistingIndex < arr.Length)
                 {
@@ -955,35 +949,35 @@ internal static class AuthoringTools
             }
 
             // Build a target position based on current camera/player
-            var t = GetRefTransform();
-            if (t == null)
+            var refTransform = GetRefTransform();
+            if (refTransform == null)
             {
                 Log.Msg("Cannot move manual idle point: no camera/player reference available.");
                 return;
             }
-            Vector3 pos = t.position;
-            Vector3 fwd = t.forward; fwd.y = 0; if (fwd.sqrMagnitude < 0.000001f) fwd = Vector3.forward;
+            Vector3 pos = refTransform.position;
+            Vector3 fwd = refTransform.forward; fwd.y = 0; if (fwd.sqrMagnitude < 0.000001f) fwd = Vector3.forward;
             float yaw = Mathf.Atan2(fwd.x, fwd.z) * Mathf.Rad2Deg;
             if (MoreWorkersPreferences.SnapToGroundEffective)
             {
-                bool _snap; pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _snap);
+                pos = SnapToGroundPosition(pos - Vector3.up * 0.5f, out _);
             }
 
             // Guard: do not allow to move a manual point onto another idle point
             // for the same property if it would be too close.
             try
             {
-                var t3 = instObj.GetType();
-                var bf3 = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                var prop3 = t3.GetProperty("EmployeeIdlePoints", bf3);
-                var field3 = prop3 == null ? t3.GetField("EmployeeIdlePoints", bf3) : null;
-                var arr3 = (prop3?.GetValue(instObj, null) ?? field3?.GetValue(instObj)) as Transform[];
-                if (arr3 != null && arr3.Length > 0)
+                var type = instObj.GetType();
+                var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+                var prop = type.GetProperty("EmployeeIdlePoints", bf);
+                var field = prop == null ? type.GetField("EmployeeIdlePoints", bf) : null;
+                var arr = (prop?.GetValue(instObj, null) ?? field?.GetValue(instObj)) as Transform[];
+                if (arr != null && arr.Length > 0)
                 {
                     float minSqr = MinManualIdleDistanceMeters * MinManualIdleDistanceMeters;
-                    for (int i = 0; i < arr3.Length; i++)
+                    for (int i = 0; i < arr.Length; i++)
                     {
-                        var tr = arr3[i];
+                        var tr = arr[i];
                         if (tr == null) continue;
                         // The live index of the point being moved is excluded, so it does not
                         // block itself. Every other idle point, built-in or manual, must be at
@@ -1010,10 +1004,10 @@ internal static class AuthoringTools
             // the new position without a full scene reload.
             try
             {
-                var t2 = instObj.GetType();
+                var type = instObj.GetType();
                 var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-                var prop = t2.GetProperty("EmployeeIdlePoints", bf);
-                var field = prop == null ? t2.GetField("EmployeeIdlePoints", bf) : null;
+                var prop = type.GetProperty("EmployeeIdlePoints", bf);
+                var field = prop == null ? type.GetField("EmployeeIdlePoints", bf) : null;
                 var arr = (prop?.GetValue(instObj, null) ?? field?.GetValue(instObj)) as Transform[];
                 if (arr != null && arr.Length > 0 && _selectedManualIdleIndex >= 0 && _selectedManualIdleIndex < arr.Length)
                 {
@@ -1253,13 +1247,13 @@ internal static class AuthoringTools
         {
             var t = empObj.GetType();
             var bf = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-            var wop = t.GetProperty("WaitOutside", bf);
-            if (wop == null) return null;
-            var wo = wop.GetValue(empObj, null);
-            if (wo == null) return null;
-            var idleProp = wo.GetType().GetProperty("IdlePoint", bf);
+            var waitProp = t.GetProperty("WaitOutside", bf);
+            if (waitProp == null) return null;
+            var waitObj = waitProp.GetValue(empObj, null);
+            if (waitObj == null) return null;
+            var idleProp = waitObj.GetType().GetProperty("IdlePoint", bf);
             if (idleProp == null) return null;
-            return idleProp.GetValue(wo, null) as Transform;
+            return idleProp.GetValue(waitObj, null) as Transform;
         }
         catch { return null; }
     }
@@ -1304,7 +1298,7 @@ internal static class AuthoringTools
     /// </summary>
     private static bool EnsureSelectionFromNearest()
     {
-        // If we already have a current binding with an instance, keep it
+        // If a name is already selected and its instance is not a destroyed component, keep it
         if (!string.IsNullOrWhiteSpace(_selectedName))
         {
             // A destroyed Unity object compares equal to null through Unity's overloaded operator,
@@ -1551,8 +1545,7 @@ internal static class AuthoringTools
             var cam = Camera.main;
             if (cam == null) { return; }
             Vector3 origin = cam.transform.position;
-            Vector3 forwardRaw = cam.transform.forward;
-            Vector3 forward = forwardRaw;
+            Vector3 forward = cam.transform.forward;
             forward.y = 0f;
             if (forward.sqrMagnitude > 0.000001f)
             {
